@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using System.Text;
+
+namespace ZenraTo.DeviceResetters {
+    public sealed class Cyreza11xxResetter : DeviceResetter {
+        public Cyreza11xxResetter() : this(0) { }
+
+        public Cyreza11xxResetter(int baudRate) {
+            // Zero or a negative rate means none was given, so the whole standard list is tried
+            // instead of a single rate.
+            if (baudRate > 0) {
+                this.BaudRates = new List<int> { baudRate };
+            } else {
+                this.BaudRates = new List<int> { 38400, 115200, 9600, 19200, 57600, 230400, 460800, 500000, 921600, 1000000, 2000000 };
+            }
+            // Each command ends in a carriage return; ASCII encoding gives one byte per character.
+            this.ClearCommand = Encoding.ASCII.GetBytes("?\r");
+            this.ClearDelayMs = 20;
+            this.ResetCommand = Encoding.ASCII.GetBytes("atz\r");
+            this.ResetDurationMs = 75;
+        }
+
+        #region DeviceResetter Overrides
+
+        public override List<int> BaudRates { get; protected set; }
+        protected override byte[] ClearCommand { get; set; }
+        protected override int ClearDelayMs { get; set; }
+        protected override byte[] ResetCommand { get; set; }
+        protected override int ResetDurationMs { get; set; }
+
+        #endregion
+    }
+}
