@@ -24,7 +24,7 @@ namespace Cyreza.FirmwareUpdater
     class Controller : IDisposable
     {
         private MainWnd mainWnd;
-        private ZenraTo bootloader;
+        private ZenraTo.ZenraTo bootloader;
         private FirmwareFile firmwareFile;
 
         private bool fwUploadSuccessful = false;
@@ -46,7 +46,7 @@ namespace Cyreza.FirmwareUpdater
         {
             mainWnd = new MainWnd(this);
             // The bootloader is given the window, so the window must exist first.
-            bootloader = new ZenraTo(mainWnd);
+            bootloader = new ZenraTo.ZenraTo(mainWnd);
 
             bootloader.ProgressUpdate += bootloader_ProgressUpdate;
         }
@@ -74,15 +74,17 @@ namespace Cyreza.FirmwareUpdater
         /// 
         /// 1. Load firmware file
         /// 2. Generates a Device class out a stored FW ID
+        ///
+        /// Returns false when it has reported the failure, so no upload is to be started.
         /// </summary>
-        public void PrepareFirmwareUpload()
+        public bool PrepareFirmwareUpload()
         {
             LoadFirmwareFile(mainWnd.FirmwareFilePath);
 
             if (firmwareFile == null)
             {
                 ReportFinishedUpload(false);
-                return;
+                return false;
             }
 
             // Tries the file's device IDs in order and keeps the first one that yields a device.
@@ -101,14 +103,14 @@ namespace Cyreza.FirmwareUpdater
                 logger.Debug("Device invalid");
                 logger.Error("Unable to initialize connection.");
                 ReportFinishedUpload(false);
-                return;
+                return false;
             }
 
             if (bootloader.IsConnected)
             {
                 logger.Error("Device is already connected. Restart the updater utility and try again.");
                 ReportFinishedUpload(false);
-                return;
+                return false;
             }
 
             // ConnectTxRetries reuses the MaxTxRetries setting. Defaults: connect timeout 50, Tx
@@ -118,6 +120,7 @@ namespace Cyreza.FirmwareUpdater
             bootloader.MaxRxRetries = Settings.Default.MaxRxRetries;
             bootloader.ConnectResetRetries = Settings.Default.ConnectRetries;
             bootloader.ConnectTxRetries = Settings.Default.MaxTxRetries;
+            return true;
         }
 
         /// <summary>
@@ -496,6 +499,7 @@ namespace Cyreza.FirmwareUpdater
                 mainWnd._connectionType.SelectedIndex = 1;
             else
                 mainWnd._connectionType.SelectedIndex = 0;
+            LoadFirmwareFileCallback();
             mainWnd.UpdateUi();
         }
 
@@ -624,7 +628,7 @@ namespace Cyreza.FirmwareUpdater
                     throw new OperationErrorException("Selected firmware file is for a different device. Update aborted.");
             }
 
-            if (deviceInfo.BootloaderVersion.Value > ZenraTo.MaxSupportedVersion)
+            if (deviceInfo.BootloaderVersion.Value > ZenraTo.ZenraTo.MaxSupportedVersion)
                 throw new OperationErrorException("Your device's bootloader version is not supported by this revision of the updater utility.");
         }
 

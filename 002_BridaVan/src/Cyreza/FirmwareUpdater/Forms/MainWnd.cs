@@ -306,7 +306,7 @@ namespace Cyreza.FirmwareUpdater.Forms
             {
                 // On failure, any more specific status already set during the upload is kept. The
                 // generic error text is used only when the status is empty.
-                if (StatusString == String.Empty)
+                if (String.IsNullOrEmpty(StatusString))
                 {
                     StatusString = "Firmware update error";
                 }
@@ -472,7 +472,7 @@ namespace Cyreza.FirmwareUpdater.Forms
 
                     MessageBoxOptions mbOptions = (RightToLeft == RightToLeft.Yes)
                         ? MessageBoxOptions.RtlReading
-                        : MessageBoxOptions.None;
+                        : (MessageBoxOptions)0;
 
                     const string MESSAGE = "Device update is in progress. Cancel?";
                     const string CAPTION = "Exit";
@@ -619,9 +619,9 @@ namespace Cyreza.FirmwareUpdater.Forms
             logTextBox.Select();
 
             // Preparation runs on the UI thread before the upload is queued, so its effects are in
-            // place before the worker starts.
-            controller.PrepareFirmwareUpload();
-            ThreadPool.QueueUserWorkItem(controller.UploadFirmwareTask);
+            // place before the worker starts. A failed preparation has already been reported.
+            if (controller.PrepareFirmwareUpload())
+                ThreadPool.QueueUserWorkItem(controller.UploadFirmwareTask);
         }
 
         /// <summary>
