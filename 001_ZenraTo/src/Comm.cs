@@ -676,26 +676,4 @@ namespace ZenraTo
             }
         }
     }
-
-#region Enums
-
-    /// <summary>
-    /// Receive state machine states used by ProcessByteIn.
-    /// </summary>
-    public enum CommState
-    {
-        Idle,
-        StartOfPacket,
-        Data,
-        DataLinkEscape
-    }
-
-    /// <summary>Defines options for handling the RTS pin.</summary>
-    public enum CommRtsControl
-    {
-        SetOnOpen,
-        FlowControl
-    }
-
-#endregion
 }

@@ -3,10 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.IO.Ports;
 using Cyreza.EllaNor;
-using Cyreza.EllaNor.Interfaces;
 using NLog;
-using Cyreza.EllaNor.Threading;
-using Timeout = Cyreza.EllaNor.Timeout;
 using System.Threading;
 
 namespace ZenraTo
@@ -90,7 +87,13 @@ namespace ZenraTo
     {
         None,
         SetOnOpen,
-        FlowControl
+        FlowControl,
+        Disable,
+        FlowControlRtsCts,
+        RTS,
+        DTR,
+        RTS_InverseDTR,
+        Toggle
     }
 
     internal static class CommControlByte

@@ -88,8 +88,9 @@ namespace ZenraTo
 			initData[3] = HwRevision.Minor;
 			//  initDate
 			int intOffset = 4;
-			// The date is 4 bytes at offset 4, right after ID and revision.
-			InitDateTime.GetBytes().CopyTo( initData, intOffset );
+			// The date is 4 bytes at offset 4, right after ID and revision: the time_t form, which
+			// GetBytes gives for bootloaders before 2.10.
+			InitDateTime.GetBytes( new Version16( 2, 0 ) ).CopyTo( initData, intOffset );
 			intOffset += 4;
 			// tx_led and rx_led
 			if ( TxLed != null )

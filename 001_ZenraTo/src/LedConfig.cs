@@ -1,3 +1,4 @@
+using System;
 using Cyreza.EllaNor;
 
 namespace ZenraTo

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using Cyreza.EllaNor;
+using CRC = Cyreza.EllaNor.CRC;
 using System.Linq;
 using NLog;
 

@@ -1,10 +1,15 @@
 using System;
+using System.Collections.Generic;
 
 namespace Cyreza.EllaNor.NativeTypeExtensions
 {
     public static class ArrayExtensions
     {
-        public static void CopySubset<T>(T[] source, T[] target, int sourceIndex, int targetIndex, int length) 
+        /// <summary>
+        /// Copies element by element, so overlapping ranges in the same array copy forward and may
+        /// overwrite source items before they are read.
+        /// </summary>
+        public static void CopySubset<T>(this T[] source, T[] target, int sourceIndex, int targetIndex, int length) 
         {
             if (source == null)
                 throw new ArgumentNullException("source");
@@ -25,6 +30,26 @@ namespace Cyreza.EllaNor.NativeTypeExtensions
             {
                 target[targetIndex + i] = source[sourceIndex + i];
             }
+        }
+
+        /// <summary>
+        /// Whether both arrays hold equal items over the same range; false when either is too short.
+        /// </summary>
+        public static bool SubsetsEqual<T>(this T[] source, T[] target, int index, int length)
+        {
+            if (source == null)
+                throw new ArgumentNullException("source");
+            if (target == null)
+                throw new ArgumentNullException("target");
+            if (index < 0 || index + length > source.Length || index + length > target.Length)
+                return false;
+
+            for (int i = index; i < index + length; i++)
+            {
+                if (!EqualityComparer<T>.Default.Equals(source[i], target[i]))
+                    return false;
+            }
+            return true;
         }
     }
 }

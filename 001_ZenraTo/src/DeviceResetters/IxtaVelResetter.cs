@@ -11,6 +11,9 @@ namespace ZenraTo.DeviceResetters
         protected override byte[] ResetCommand { get; set; }
 
         protected override int ResetDurationMs { get; set; }
+        // Predates the clear step: a null ClearCommand skips it.
+        protected override byte[] ClearCommand { get; set; }
+        protected override int ClearDelayMs { get; set; }
 
         public IxtaVelResetter()
         {

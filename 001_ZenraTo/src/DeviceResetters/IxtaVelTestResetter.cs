@@ -8,6 +8,9 @@ namespace ZenraTo.DeviceResetters
 		public override List<int> BaudRates { get; protected set; }
 		protected override byte[] ResetCommand { get; set; }
 		protected override int ResetDurationMs { get; set; }
+		// Predates the clear step: a null ClearCommand skips it.
+		protected override byte[] ClearCommand { get; set; }
+		protected override int ClearDelayMs { get; set; }
 
 		public IxtaVelTestResetter()
 		{

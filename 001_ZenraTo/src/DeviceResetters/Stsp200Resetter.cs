@@ -9,12 +9,15 @@ namespace ZenraTo.DeviceResetters {
     public sealed class Stsp200Resetter : DeviceResetter {
         public override List<int> BaudRates { get; protected set; }
         override protected byte[] ResetCommand { get; set; }
-        override protected int ResetDurationInMs { get; set; }
+        override protected int ResetDurationMs { get; set; }
+        // Predates the clear step: a null ClearCommand skips it.
+        override protected byte[] ClearCommand { get; set; }
+        override protected int ClearDelayMs { get; set; }
 
         public Stsp200Resetter() {
             this.BaudRates = new List<int> { 38400, };
             this.ResetCommand = Encoding.ASCII.GetBytes("\r");
-            this.ResetDurationInMs = 150;
+            this.ResetDurationMs = 150;
         }
     }
 }

@@ -9,6 +9,11 @@ namespace Cyreza.EllaNor
     public class Int128 : IComparable<Int128>
     {
         /// <summary>
+        /// Number of bytes in the value
+        /// </summary>
+        public const int ByteCount = 16;
+
+        /// <summary>
         /// The data
         /// </summary>
         private byte[] data;

@@ -29,6 +29,14 @@ namespace Cyreza.EllaNor
         }
 
         /// <summary>
+        /// Whether both parts are zero (the version is not set)
+        /// </summary>
+        public bool IsZero
+        {
+            get { return Packed == 0; }
+        }
+
+        /// <summary>
         /// Array constructor
         /// </summary>
         /// <param name="major"></param>
