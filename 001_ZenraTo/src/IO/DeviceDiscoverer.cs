@@ -45,6 +45,8 @@ namespace Cyreza.FirmwareUpdate
         {
             SerialPort port = new SerialPort(portName, baudRate);
 
+            // The flow-control modes, and DTR as the WPF updater's own port setup treats it, use
+            // the RTS/CTS handshake.
             if (rtsControl == CommRtsControl.FlowControl || rtsControl == CommRtsControl.FlowControlRtsCts ||
                 rtsControl == CommRtsControl.DTR)
                 port.Handshake = Handshake.RequestToSend;
@@ -61,6 +63,9 @@ namespace Cyreza.FirmwareUpdate
                 port.DtrEnable = true;
             }
 
+            // None, Disable and Toggle leave RTS low while the port is idle. SerialPort has no RTS
+            // toggle mode (RTS raised only while sending), so Toggle cannot raise it around writes.
+
             port.ReadTimeout = 1000;
             port.WriteTimeout = 2000;
 
@@ -73,14 +78,6 @@ namespace Cyreza.FirmwareUpdate
             {
                 port.Dispose();
                 throw;
-            }
-
-            if (rtsControl == CommRtsControl.Toggle)
-            {
-                // Pulse RTS once the port is open.
-                port.RtsEnable = true;
-                System.Threading.Thread.Sleep(10);
-                port.RtsEnable = false;
             }
 
             SerialPort = port;
