@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.IO;
 using Cyreza.FirmwareUpdate;
 using Xunit;
 
@@ -22,6 +23,16 @@ namespace BridaVan.Tests
         public void CommunicationMethod_TcpForWiFiModels(ushort deviceId, DeviceCommunicationMethod expected)
         {
             Assert.Equal(expected, DeviceDiscoverer.GetCommunicationMethod(deviceId));
+        }
+
+        [Fact]
+        public void SerialPortThatCannotOpen_IOExceptionReachesCaller()
+        {
+            // The updater catches the port's own IOException and moves on to the next device ID.
+            DeviceDiscoverer discoverer = new DeviceDiscoverer();
+
+            Assert.ThrowsAny<IOException>(() => discoverer.GetDevice("/dev/bridavan-no-such-port", 115200, 0x1100));
+            Assert.Null(discoverer.SerialPort);
         }
     }
 }
