@@ -28,6 +28,7 @@ namespace Cyreza.FirmwareUpdater
         private FirmwareFile firmwareFile;
 
         private bool fwUploadSuccessful = false;
+        private bool uploadAborted = false;
 
         private bool disposed = false;
 
@@ -79,6 +80,7 @@ namespace Cyreza.FirmwareUpdater
         /// </summary>
         public bool PrepareFirmwareUpload()
         {
+            uploadAborted = false;
             LoadFirmwareFile(mainWnd.FirmwareFilePath);
 
             if (firmwareFile == null)
@@ -232,10 +234,10 @@ namespace Cyreza.FirmwareUpdater
                     if (customMessage != null)
                         logger.Error(customMessage);
 
-                    // Retries only while the bootloader still reports a connection. The last
-                    // attempt, or a lost link, rethrows the original exception; customMessage is
-                    // only logged.
-                    if (!bootloader.IsConnected || i == uploadRetries - 1)
+                    // Retries only while the bootloader still reports a connection and the user has
+                    // not aborted. The last attempt, an abort or a lost link rethrows the original
+                    // exception; customMessage is only logged.
+                    if (uploadAborted || !bootloader.IsConnected || i == uploadRetries - 1)
                         throw;
                     else
                         continue;
@@ -276,14 +278,15 @@ namespace Cyreza.FirmwareUpdater
 
             try
             {
-                // Control.Invoke passes exceptions from the UI thread back to this thread, so a
-                // missing native library for MessageBoxEx falls back to the standard MessageBox.
+                // Control.Invoke passes exceptions from the UI thread back to this thread (Mono wraps
+                // them in a TargetInvocationException), so a missing native library for MessageBoxEx
+                // falls back to the standard MessageBox.
                 mainWnd.Invoke(new MethodInvoker(() =>
                 {
                     MessageBoxEx.Show(mainWnd, msgStr, msgCaption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }));
             }
-            catch (DllNotFoundException)
+            catch (Exception ex) when (ex is DllNotFoundException || ex.InnerException is DllNotFoundException)
             {
                 mainWnd.Invoke(new MethodInvoker(() =>
                 {
@@ -416,6 +419,7 @@ namespace Cyreza.FirmwareUpdater
             {
                 logger.Info("Aborting device update...");
 
+                uploadAborted = true;
                 bootloader.AbortCurrentOperation();
             }
             catch (InvalidOperationException ex)

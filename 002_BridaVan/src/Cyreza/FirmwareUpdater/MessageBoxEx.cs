@@ -6,8 +6,8 @@ namespace Cyreza.FirmwareUpdater
 {
     /// <summary>
     /// Shows the system's native message box owned by a window (user32 MessageBox), so the box is
-    /// modal to that window. Where user32 is not there, the call throws DllNotFoundException and
-    /// callers fall back to <see cref="MessageBox"/>.
+    /// modal to that window. Where user32's MessageBox is not there (as under Mono), the call throws
+    /// DllNotFoundException and callers fall back to <see cref="MessageBox"/>.
     /// </summary>
     internal static class MessageBoxEx
     {
@@ -29,7 +29,16 @@ namespace Cyreza.FirmwareUpdater
             uint type = (uint)buttons | (uint)icon | (uint)defaultButton | (uint)options;
             IntPtr hWnd = owner != null ? owner.Handle : IntPtr.Zero;
 
-            return (DialogResult)MessageBox(hWnd, text, caption, type);
+            try
+            {
+                return (DialogResult)MessageBox(hWnd, text, caption, type);
+            }
+            catch (EntryPointNotFoundException ex)
+            {
+                // Mono maps user32.dll onto a support library of its own that has no MessageBox:
+                // the native message box is missing all the same.
+                throw new DllNotFoundException(ex.Message, ex);
+            }
         }
     }
 }

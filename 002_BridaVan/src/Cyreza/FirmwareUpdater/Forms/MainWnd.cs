@@ -291,7 +291,9 @@ namespace Cyreza.FirmwareUpdater.Forms
         /// </param>
         public void ReportFinishedUpload(bool success)
         {
-            // This re-enables the controls that were disabled when the upload started.
+            // This re-enables the controls that were disabled when the upload started. An abort
+            // asked for by closing the window has ended with the upload.
+            Aborting = false;
             fwFileBrowseButton.Enabled = true;
             _uploadButton.Enabled = true;
             _comPort.Enabled = true;
