@@ -1,6 +1,9 @@
 using System.Configuration;
 using System.IO;
+using System.Net;
 using Cyreza.FirmwareUpdate;
+using DeviceStandIn;
+using ZenraTo;
 using Xunit;
 
 namespace BridaVan.Tests
@@ -23,6 +26,26 @@ namespace BridaVan.Tests
         public void CommunicationMethod_TcpForWiFiModels(ushort deviceId, DeviceCommunicationMethod expected)
         {
             Assert.Equal(expected, DeviceDiscoverer.GetCommunicationMethod(deviceId));
+        }
+
+        [Fact]
+        public void TcpDevice_ConnectsThroughZenraToAndReadsInfo()
+        {
+            BootloaderDevice standIn = new BootloaderDevice { DeviceId = 0x1152, DeviceName = "WiFi stand-in" };
+            using (DeviceServer server = new DeviceServer(standIn, IPAddress.Loopback, DeviceTcpPort.Port))
+            using (ZenraTo.ZenraTo bootloader = new ZenraTo.ZenraTo())
+            {
+                server.Start();
+                Device device = new DeviceDiscoverer().GetTcpDevice(0x1152);
+
+                bootloader.Connect(device.Stream, device.Resetter);
+                DeviceInfo info = bootloader.GetDeviceInfo();
+                bootloader.Disconnect();
+                device.Stream.Close();
+
+                Assert.Equal(0x1152, info.ID.Value);
+                Assert.Equal("WiFi stand-in", info.DeviceName.Value);
+            }
         }
 
         [Fact]

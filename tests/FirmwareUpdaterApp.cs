@@ -5,6 +5,9 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Cyreza.FirmwareUpdater.Forms;
+using NLog;
+using NLog.Config;
+using NLog.Targets;
 using Xunit;
 
 namespace BridaVan.Tests
@@ -52,6 +55,11 @@ namespace BridaVan.Tests
                 Assert.Null(app._mainException);
                 app.Window = FindMainWindow();
                 app.WaitUntil(() => app.Log.Contains(" started."), "the start line in the log");
+
+                // The device stand-in runs in this process; its own log stays out of the window's.
+                LogManager.Configuration.LoggingRules.Insert(0,
+                    new LoggingRule("DeviceStandIn.*", LogLevel.Trace, new NullTarget()) { Final = true });
+                LogManager.ReconfigExistingLoggers();
             }
             catch
             {
@@ -93,34 +101,44 @@ namespace BridaVan.Tests
         {
             Form dialog = null;
             WaitUntil(() => (dialog = Do(() => Application.OpenForms.Cast<Form>()
-                .FirstOrDefault(f => f != Window && f.Visible && f.Text == title))) != null,
-                "the '" + title + "' window");
+                .FirstOrDefault(f => f != Window && f.Visible && f.IsHandleCreated && f.Text == title))) != null,
+                "the '" + title + "' window (open: " + string.Join(", ", Do(() => Application.OpenForms.Cast<Form>()
+                    .Select(f => f.GetType().Name + " '" + f.Text + "' " + f.Visible).ToArray())) + ")");
             return dialog;
         }
 
-        public static T Find<T>(Form form, Func<T, bool> match) where T : Control
+        /// <summary>Finds a control of a dialog (dialogs run on the window's thread).</summary>
+        public T Find<T>(Form form, Func<T, bool> match) where T : Control
         {
-            return (T)form.Invoke(new Func<T>(() => All(form).OfType<T>().Single(match)));
+            return Do(() => All(form).OfType<T>().Single(match));
         }
 
         /// <summary>Clicks the button with the given text on a dialog.</summary>
-        public static void ClickOn(Form form, string buttonText)
+        public void ClickOn(Form form, string buttonText)
         {
-            form.BeginInvoke(new Action(() =>
-                All(form).OfType<Button>().Single(b => b.Text == buttonText).PerformClick()));
+            Button button = Find<Button>(form, b => b.Text.Replace("&", "") == buttonText);
+            Window.BeginInvoke(new Action(() => button.PerformClick()));
         }
 
         /// <summary>Types a file name into a file dialog and confirms it.</summary>
-        public static void ChooseFile(Form fileDialog, string path, string buttonText)
+        public void ChooseFile(Form fileDialog, string path, string buttonText)
         {
-            fileDialog.Invoke(new Action(() =>
+            Do(() =>
             {
                 // The file name box is the editable one beside the "File name:" label.
                 ComboBox name = All(fileDialog).OfType<ComboBox>()
                     .Single(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox));
                 name.Text = path;
-            }));
+            });
             ClickOn(fileDialog, buttonText);
+        }
+
+        /// <summary>Chooses a firmware file with Browse, as a user does.</summary>
+        public void ChooseFirmwareFile(string path)
+        {
+            Click("fwFileBrowseButton");
+            ChooseFile(WaitForDialog("Open CYREZA Bootloader Binary File"), path, "Open");
+            WaitUntil(() => Do(() => Get<TextBox>("fwFilePathBox").Text) == path, "the chosen path");
         }
 
         public void WaitUntil(Func<bool> condition, string what)

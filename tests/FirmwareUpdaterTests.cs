@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Windows.Forms;
+using DeviceStandIn;
 using Cyreza.FirmwareUpdater.Forms;
 using Cyreza.FirmwareUpdater.Properties;
 using NLog;
@@ -56,13 +59,119 @@ namespace BridaVan.Tests
 
             using (FirmwareUpdaterApp app = FirmwareUpdaterApp.Start())
             {
-                app.Click("fwFileBrowseButton");
-                FirmwareUpdaterApp.ChooseFile(app.WaitForDialog("Open CYREZA Bootloader Binary File"), file, "Open");
+                app.ChooseFirmwareFile(file);
 
-                app.WaitUntil(() => app.Do(() => app.Get<TextBox>("fwFilePathBox").Text) == file, "the chosen path");
                 Assert.Equal(1, app.Do(() => app.Get<ComboBox>("_connectionType").SelectedIndex));
                 Assert.False(app.Do(() => app.Get<ComboBox>("_comPort").Enabled));
                 Assert.Equal("Firmware file is for TCP Device", app.Do(() => app.Get<Label>("ConnectionString").Text));
+            }
+        }
+
+        [Fact]
+        public void Upload_OverTcpToTheDevice()
+        {
+            string file = FirmwareUpdaterApp.WriteFirmwareFile(_dir, WiFiDevice, 8192);
+            byte[] image = File.ReadAllBytes(file).Skip(11).ToArray();
+
+            using (DeviceServer device = StartDevice(WiFiDevice))
+            using (FirmwareUpdaterApp app = FirmwareUpdaterApp.Start())
+            {
+                app.ChooseFirmwareFile(file);
+                app.Click("_uploadButton");
+                app.WaitUntil(() => app.Status == "Firmware update successful", "the upload");
+
+                string log = app.Log;
+                foreach (string line in new[] { "Connecting to device...", "Connection successfull.", "Device: WiFi stand-in",
+                    "Firmware upload successful.", "Resetting device...", "Firmware update successful." })
+                {
+                    Assert.Contains(line, log);
+                }
+                Assert.Equal(100, app.Do(() => app.Window.ProgressBarValue));
+                Assert.Equal(image, device.Device.Firmware);
+            }
+        }
+
+        public enum UploadError { NoFile, NotAFirmwareFile, FileForAnotherDevice, DeviceNotAnswering }
+
+        [Theory]
+        [InlineData(UploadError.NoFile, "No firmware file selected. Browse for firmware file.", null)]
+        [InlineData(UploadError.NotAFirmwareFile, "Selected file is not a valid CYREZA bootloader firmware file.", "Firmware update error")]
+        [InlineData(UploadError.FileForAnotherDevice, "Selected firmware file is for a different device. Update aborted.", "Error")]
+        [InlineData(UploadError.DeviceNotAnswering, "User action required: power-cycle the device", "Connection Error")]
+        public void Upload_ErrorsAreReported(UploadError error, string logLine, string status)
+        {
+            string file = error == UploadError.NotAFirmwareFile
+                ? Path.Combine(_dir, "notes.bin")
+                : FirmwareUpdaterApp.WriteFirmwareFile(_dir, error == UploadError.FileForAnotherDevice ? (ushort)0x1130 : WiFiDevice, 256);
+            File.AppendAllText(Path.Combine(_dir, "notes.bin"), "not firmware");
+
+            // A device that takes the connection but never answers.
+            TcpListener silent = new TcpListener(IPAddress.Loopback, DeviceTcpPort.Port);
+            using (DeviceServer device = error == UploadError.DeviceNotAnswering ? null : StartDevice(WiFiDevice))
+            using (FirmwareUpdaterApp app = FirmwareUpdaterApp.Start())
+            {
+                if (error == UploadError.DeviceNotAnswering)
+                    silent.Start();
+                try
+                {
+                    if (error != UploadError.NoFile)
+                        app.ChooseFirmwareFile(file);
+                    app.Click("_uploadButton");
+
+                    if (error == UploadError.DeviceNotAnswering)
+                        app.ClickOn(app.WaitForDialog("User Action Required"), "OK");
+
+                    app.WaitUntil(() => app.Log.Contains(logLine), "the error in the log");
+                    app.WaitUntil(() => app.Status == status && app.Do(() => app.Get<Button>("_uploadButton").Enabled),
+                        "the error in the status bar and the controls back");
+                }
+                finally
+                {
+                    silent.Stop();
+                }
+            }
+        }
+
+        [Fact]
+        public void Exit_DuringUploadAsksAndAborts()
+        {
+            string file = FirmwareUpdaterApp.WriteFirmwareFile(_dir, WiFiDevice, 64 * 1024);
+            BootloaderDevice device = new BootloaderDevice { DeviceId = WiFiDevice };
+
+            // A device that takes 100 ms over each chunk, so the upload lasts a while.
+            TcpListener listener = new TcpListener(IPAddress.Loopback, DeviceTcpPort.Port);
+            listener.Start();
+            listener.BeginAcceptTcpClient(ar =>
+            {
+                using (TcpClient client = listener.EndAcceptTcpClient(ar))
+                    device.Serve(new SlowAnswers(client.GetStream()));
+            }, null);
+
+            try
+            {
+                using (FirmwareUpdaterApp app = FirmwareUpdaterApp.Start())
+                {
+                    app.ChooseFirmwareFile(file);
+                    app.Click("_uploadButton");
+                    app.WaitUntil(() => (app.Status ?? "").StartsWith("Uploading Firmware..."), "the upload to run");
+
+                    app.Click("_exitButton");
+                    app.ClickOn(app.WaitForDialog("Exit"), "Yes");
+
+                    app.WaitUntil(() => app.Log.Contains("Aborting device update...") && app.Status == "Error" &&
+                        app.Do(() => app.Get<Button>("_uploadButton").Enabled), "the upload to end");
+                    Assert.Contains("aborted.", app.Log);
+                    Assert.False(app.HasExited);
+                    Assert.Null(device.Firmware);
+
+                    app.Click("_exitButton");
+                    app.WaitForExit();
+                }
+            }
+            finally
+            {
+                listener.Stop();
+                device.Stop();
             }
         }
 
@@ -116,22 +225,22 @@ namespace BridaVan.Tests
             {
                 app.Click("_settingsButton");
                 Form dialog = app.WaitForDialog("Settings");
-                Func<string, string> text = name => (string)dialog.Invoke(new Func<string>(() => dialog.Controls.Find(name, true)[0].Text));
+                Func<string, string> text = name => app.Do(() => dialog.Controls.Find(name, true)[0].Text);
 
                 Assert.Equal("512", text("_chunkSize"));
                 Assert.Equal("5", text("_maxTxRetries"));
 
-                FirmwareUpdaterApp.ClickOn(dialog, "Reset to Defaults");
+                app.ClickOn(dialog, "Reset to Defaults");
                 app.WaitUntil(() => text("_maxTxRetries") == "2", "the defaults");
                 Assert.Equal("1024", text("_chunkSize"));
 
-                dialog.Invoke(new Action(() =>
+                app.Do(() =>
                 {
                     dialog.Controls.Find("_chunkSize", true)[0].Text = "100";
                     dialog.Controls.Find("_logLevel", true)[0].Text = "Debug";
                     dialog.ValidateChildren();
-                }));
-                FirmwareUpdaterApp.ClickOn(dialog, "OK");
+                });
+                app.ClickOn(dialog, "OK");
                 app.WaitUntil(() => dialog.IsDisposed || !dialog.Visible, "the dialog to close");
 
                 Assert.Equal(112, Settings.Default.ChunkSize);
@@ -151,7 +260,7 @@ namespace BridaVan.Tests
             using (FirmwareUpdaterApp app = FirmwareUpdaterApp.Start())
             {
                 app.Click("_saveLogButton");
-                FirmwareUpdaterApp.ChooseFile(app.WaitForDialog("Save As"), file, "Save");
+                app.ChooseFile(app.WaitForDialog("Save As"), file, "Save");
 
                 app.WaitUntil(() => File.Exists(file), "the log file");
                 app.WaitUntil(() => File.ReadAllText(file) == app.Log, "the whole log in the file");
@@ -167,6 +276,41 @@ namespace BridaVan.Tests
                 app.Click("_exitButton");
                 app.WaitForExit();
             }
+        }
+
+        private static DeviceServer StartDevice(ushort deviceId)
+        {
+            DeviceServer server = new DeviceServer(
+                new BootloaderDevice { DeviceId = deviceId, DeviceName = "WiFi stand-in" }, IPAddress.Loopback, DeviceTcpPort.Port);
+            server.Start();
+            return server;
+        }
+
+        /// <summary>A link on which the device's answer to each chunk (ACK of SendChunk) comes after 100 ms.</summary>
+        private sealed class SlowAnswers : Stream
+        {
+            private readonly Stream _link;
+
+            public SlowAnswers(Stream link) { _link = link; }
+
+            public override int Read(byte[] buffer, int offset, int count) { return _link.Read(buffer, offset, count); }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                if (count > 2 && buffer[offset + 2] == (0x40 | (byte)ZenraTo.Command.SendChunk))
+                    System.Threading.Thread.Sleep(100);
+                _link.Write(buffer, offset, count);
+            }
+
+            public override void Flush() { _link.Flush(); }
+            public override bool CanRead { get { return true; } }
+            public override bool CanSeek { get { return false; } }
+            public override bool CanWrite { get { return true; } }
+            public override long Length { get { throw new NotSupportedException(); } }
+            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+            public override void SetLength(long value) { throw new NotSupportedException(); }
+            protected override void Dispose(bool disposing) { if (disposing) _link.Dispose(); base.Dispose(disposing); }
         }
 
         private static List<string> ExpectedPortList()
