@@ -100,10 +100,11 @@ namespace BridaVan.Tests
         [InlineData(UploadError.DeviceNotAnswering, "User action required: power-cycle the device", "Connection Error")]
         public void Upload_ErrorsAreReported(UploadError error, string logLine, string status)
         {
-            string file = error == UploadError.NotAFirmwareFile
-                ? Path.Combine(_dir, "notes.bin")
-                : FirmwareUpdaterApp.WriteFirmwareFile(_dir, error == UploadError.FileForAnotherDevice ? (ushort)0x1130 : WiFiDevice, 256);
-            File.AppendAllText(Path.Combine(_dir, "notes.bin"), "not firmware");
+            string file = Path.Combine(_dir, "notes.bin");
+            if (error == UploadError.NotAFirmwareFile)
+                File.WriteAllText(file, "not firmware");
+            else
+                file = FirmwareUpdaterApp.WriteFirmwareFile(_dir, error == UploadError.FileForAnotherDevice ? (ushort)0x1130 : WiFiDevice, 256);
 
             // A device that takes the connection but never answers.
             TcpListener silent = new TcpListener(IPAddress.Loopback, DeviceTcpPort.Port);
@@ -124,6 +125,13 @@ namespace BridaVan.Tests
                     app.WaitUntil(() => app.Log.Contains(logLine), "the error in the log");
                     app.WaitUntil(() => app.Status == status && app.Do(() => app.Get<Button>("_uploadButton").Enabled),
                         "the error in the status bar and the controls back");
+
+                    // A failed preparation starts no upload.
+                    if (error == UploadError.NotAFirmwareFile)
+                    {
+                        System.Threading.Thread.Sleep(500);
+                        Assert.DoesNotContain("Connecting to device...", app.Log);
+                    }
                 }
                 finally
                 {
