@@ -69,6 +69,19 @@ namespace ZenraTo
         #region Public methods
 
         /// <summary>
+        /// Connects to a device over a stream that replaces the COM port, and updates the device's info.
+        /// The stream's owner has opened it and set its speed.
+        /// </summary>
+        /// <param name="stream">Stream to the device.</param>
+        /// <param name="deviceResetter">Device resetter.</param>
+        public void Connect(System.IO.Stream stream, IDeviceResetter deviceResetter)
+        {
+            _comm.Stream = stream;
+            DeviceResetter = deviceResetter;
+            Connect();
+        }
+
+        /// <summary>
         /// Connects to a device and updates the device's info.
         /// </summary>
         /// <param name="comPortName">COM port name.</param>
@@ -815,7 +828,7 @@ namespace ZenraTo
                 case DeviceOperation.EraseFirmware:
                     // A failed Connect or reset, or an interface or connection loss, leaves the
                     // link unusable, so the port is closed before any retry or report.
-                    if (_operation is Operations.Connect || _operation is Operations.ResetDevice || e.ErrorType == OperationErrorType.DeviceInterface || e.ErrorType == OperationErrorType.ConnectionLost)
+                    if (_operation is Operations.Connect || _operation is Operations.ResetDevice || e.ErrorType == OperationErrorType.ComPort || e.ErrorType == OperationErrorType.ConnectionLost)
                     {
                         _isConnected = false;
                         CloseComPort();
@@ -946,8 +959,9 @@ namespace ZenraTo
                         double maxRemainingLengthCurr = _firmwareSet.GetMaxRemainingFirmwareLength(_firmware);
                         double currFwLength = _firmware.FirmwareStream.Length;
                         // As more firmwares run on the device before this one, %InProgress increases (up to the nested %ProgressUpdate).
-                        // As the related firmware request is processed in the firmware, %ProgressUpdate also increases.
-                        progress = (int)(((maxRemainingLengthStart - maxRemainingLengthCurr) / maxRemainingLengthStart) * 100 + (currFwLength / maxRemainingLengthCurr) * e.ProgressPercent);
+                        // As the related firmware request is processed in the firmware, %ProgressUpdate also increases,
+                        // scaled by this firmware's share of the whole (currFwLength / maxRemainingLengthStart).
+                        progress = (int)(((maxRemainingLengthStart - maxRemainingLengthCurr) * 100 + currFwLength * e.ProgressPercent) / maxRemainingLengthStart);
                     }
                     break;
                 
@@ -1085,7 +1099,7 @@ namespace ZenraTo
 
             if (OperationError != null)
             {
-                DeviceOperationErrorEventArgs eventArgs = new DeviceOperationErrorEventArgs(currentOperation, error, message);
+                DeviceOperationErrorEventArgs eventArgs = new DeviceOperationErrorEventArgs(currentOperation, error, 0, message);
 
                 if (EventReceiver != null)
                     EventReceiver.BeginInvoke(new EventDelegate(OnOperationError), new object[] { eventArgs });

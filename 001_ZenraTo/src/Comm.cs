@@ -26,6 +26,8 @@ namespace ZenraTo
         private bool _packetTooLong = false;
         private List<byte> _packetOut;
         private CommState _rxState = CommState.Idle;
+        private bool _streamOpen = false;
+        private PacketStream _packetStream = null;
 
         private bool _disposed = false;
         /// <summary>
@@ -60,7 +62,13 @@ namespace ZenraTo
         #region Public Properties
 
         /// <summary>Gets a value indicating whether the port is open.</summary>
-        public bool IsOpen { get { return _comPort != null && _comPort.IsOpen; } }
+        public bool IsOpen { get { return this.Stream != null ? _streamOpen : (_comPort != null && _comPort.IsOpen); } }
+
+        /// <summary>
+        /// Gets or sets a stream that replaces the serial port named by ComPortName. Its owner opens,
+        /// closes and sets the speed of it; OpenPort and ClosePort only start and stop using it.
+        /// </summary>
+        public Stream Stream { get; set; }
 
         /// <summary>Gets the number of packets ready to read.</summary>
         public int PacketsToRead { get { return _packetsIn.Count; } }
@@ -109,6 +117,14 @@ namespace ZenraTo
                 throw new InvalidOperationException("Port is already open.");
             }
 
+            if (this.Stream != null)
+            {
+                _streamOpen = true;
+                this.ClearBuffers();
+                this.StartStreamReader();
+                return;
+            }
+
             this.GetNewComPort();
 
             try
@@ -129,6 +145,7 @@ namespace ZenraTo
         /// <summary>Closes the serial port.</summary>
         public void ClosePort()
         {
+            _streamOpen = false;
             this.DisposeComPort(_comPort);
         }
 
@@ -152,6 +169,13 @@ namespace ZenraTo
 
             try
             {
+                if (this.Stream != null)
+                {
+                    this.Stream.Write(buffer, offset, count);
+                    this.Stream.Flush();
+                    return;
+                }
+
                 // Transmit time is count * 10 bits / baud, in ms, plus MinTxTimeout; e.g. 100
                 // bytes at 9600 baud gives ceil(104.17) = 105 + 100 = 205 ms.
                 _comPort.WriteTimeout = (int)Math.Ceiling((double)count * 10 / this.BaudRate * 1000) + this.MinTxTimeout;
@@ -162,6 +186,7 @@ namespace ZenraTo
                 _logger.DebugException("Exception", ex);
                 // An IO failure drops the port, so IsOpen turns false and the caller must call
                 // OpenPort again.
+                _streamOpen = false;
                 this.DisposeComPort(_comPort);
                 throw;
             }
@@ -180,7 +205,7 @@ namespace ZenraTo
 
                 try
                 {
-                    if (this.IsOpen)
+                    if (this.IsOpen && _comPort != null)
                     {
                         _comPort.DiscardInBuffer();
                     }
@@ -268,6 +293,77 @@ namespace ZenraTo
 
         #endregion
 
+
+        /// <summary>
+        /// Starts the thread that reads packets from the stream through a PacketStream, unless one
+        /// already reads this stream. It runs until the stream fails or is replaced, or this
+        /// instance is disposed; packets that arrive while the port is closed are dropped.
+        /// </summary>
+        private void StartStreamReader()
+        {
+            if (_packetStream != null && _packetStream.Stream == this.Stream)
+            {
+                return;
+            }
+
+            _packetStream = new PacketStream(this.Stream);
+            Thread reader = new Thread(this.StreamReaderThread);
+            reader.IsBackground = true;
+            reader.Name = "Comm stream reader";
+            reader.Start(_packetStream);
+        }
+
+        private void StreamReaderThread(object state)
+        {
+            PacketStream packetStream = (PacketStream)state;
+
+            while (!_disposed && packetStream == _packetStream)
+            {
+                byte[] packet;
+                try
+                {
+                    packet = packetStream.GetPacket();
+                }
+                catch (TimeoutException)
+                {
+                    // Nothing came in time, the stream is at its end for now, or only junk came.
+                    Thread.Sleep(10);
+                    continue;
+                }
+                catch (Exception ex) when (ex is OperationErrorException || ex is ArgumentOutOfRangeException)
+                {
+                    // CRC mismatch, or a frame too short to hold one.
+                    if (this.IsOpen)
+                    {
+                        this.HandleCommError(CommErrorType.Crc);
+                    }
+                    continue;
+                }
+                catch (Exception ex)
+                {
+                    _logger.DebugException("Exception", ex);
+                    if (packetStream == _packetStream)
+                    {
+                        _packetStream = null;
+                        if (this.IsOpen)
+                        {
+                            _streamOpen = false;
+                            this.HandleCommError(CommErrorType.ComPort, "Stream error: " + ex.Message);
+                        }
+                    }
+                    return;
+                }
+
+                if (this.IsOpen && packetStream == _packetStream)
+                {
+                    lock (_comPortEventLock)
+                    {
+                        _packetsIn.Add(packet);
+                    }
+                    this.FirePacketReceivedEvent();
+                }
+            }
+        }
 
         /// <summary>Sets up a new comPort instance.</summary>
         private void GetNewComPort()

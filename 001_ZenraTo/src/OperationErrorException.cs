@@ -1,5 +1,4 @@
 using System;
-using ZenraTo.Commands;
 
 namespace ZenraTo
 {

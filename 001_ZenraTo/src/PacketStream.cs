@@ -199,7 +199,7 @@ namespace ZenraTo
             // A packet shorter than two bytes makes CheckAndRemoveCrc index out of range.
             if (!CheckAndRemoveCrc(clean))
             {
-                throw new ZenraTo.OperationErrorException("CRC mismatch");
+                throw new OperationErrorException("CRC mismatch");
             }
 
             return clean.ToArray();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using Cyreza.EllaNor;
@@ -76,6 +77,34 @@ namespace ZenraTo
 
         public int ConnectRetries { get; set; }
 
+        /// <summary>The receive timeout of the connect stage: the same value as MinRxTimeoutOnConnect.</summary>
+        public int ConnectTimeout
+        {
+            get { return MinRxTimeoutOnConnect; }
+            set { MinRxTimeoutOnConnect = value; }
+        }
+
+        /// <summary>The connect retries after each device reset: the same value as ConnectRetries.</summary>
+        public int ConnectResetRetries
+        {
+            get { return ConnectRetries; }
+            set { ConnectRetries = value; }
+        }
+
+        /// <summary>The transmit retries of every stage, connect included: the same value as MaxTxRetries.</summary>
+        public int ConnectTxRetries
+        {
+            get { return MaxTxRetries; }
+            set { MaxTxRetries = value; }
+        }
+
+        /// <summary>The time to wait for the device after the last byte sent: the same value as MinRxTimeout.</summary>
+        public int InterbyteTimeout
+        {
+            get { return MinRxTimeout; }
+            set { MinRxTimeout = value; }
+        }
+
         public CommRtsControl RtsControl
         {
             get
@@ -102,7 +131,7 @@ namespace ZenraTo
 
         public event EventHandler<DeviceOperationErrorEventArgs> OperationError;
 
-        public event EventHandler<DeviceProgressUpdateEventArgs> ProgressUpdate;
+        public event EventHandler<OperationProgressUpdateEventArgs> ProgressUpdate;
 
         #endregion
 
@@ -132,6 +161,23 @@ namespace ZenraTo
 
         #region Public Methods
 
+        /// <summary>
+        /// Connects over a stream that replaces the serial port; its owner has opened it and set
+        /// its speed, and closes it after Disconnect.
+        /// </summary>
+        public void Connect(Stream stream, IDeviceResetter deviceResetter)
+        {
+            if (stream == null)
+            {
+                throw new ArgumentNullException("stream");
+            }
+
+            _comm.Stream = stream;
+            DeviceResetter = deviceResetter;
+
+            Connect();
+        }
+
         public void Connect(string comPortName, int baudRate, IDeviceResetter deviceResetter)
         {
             DeviceResetter = deviceResetter;
@@ -143,6 +189,7 @@ namespace ZenraTo
         {
             ComPortName = comPortName;
             BaudRate = baudRate;
+            _comm.Stream = null;
 
             Connect();
         }
@@ -195,6 +242,7 @@ namespace ZenraTo
             // The request type must be set before the first stage starts, because the stage's
             // callbacks dispatch on it.
             _currentOperation = DeviceOperation.Connect;
+            _requestEnded.Reset();
 
             StartNewOperation(new Operations.Connect(_comm, DeviceResetter, ConnectRetries));
 
@@ -204,6 +252,8 @@ namespace ZenraTo
 
             // 10% is the base for the connect progress mapping in operation_ProgressUpdate.
             CurrentOperationProgressUpdate(10);
+
+            WaitForRequest();
         }
 
         public void Disconnect()
@@ -224,6 +274,7 @@ namespace ZenraTo
             }
 
             _currentOperation = DeviceOperation.Disconnect;
+            _requestEnded.Reset();
 
             // With StartUserFwOnDisconnect set, a reset is sent and the port closes in
             // operation_Finished. Otherwise the port closes immediately and success is reported at
@@ -240,6 +291,8 @@ namespace ZenraTo
 
                 CurrentOperationSuccess();
             }
+
+            WaitForRequest();
         }
 
         public void UpdateDeviceInfo()
@@ -260,10 +313,13 @@ namespace ZenraTo
             }
 
             _currentOperation = DeviceOperation.UpdateDeviceInfo;
+            _requestEnded.Reset();
 
             DeviceInfo newDeviceInfo = GetDeviceInfo();
 
             StartNewOperation(new Operations.UpdateDeviceInfo(_comm, newDeviceInfo));
+
+            WaitForRequest();
         }
 
         public void UploadFirmware(FirmwareSet firmwareSet, int chunkSize)
@@ -305,12 +361,13 @@ namespace ZenraTo
             _firmware = firmwareSet.GetFirmware(_deviceInfo.BootloaderVersion.Value);
             if (_firmware == null)
             {
-                throw new ArgumentException("Invalid FirmwareSet for bootloader " + _deviceInfo.BootloaderVersion.Value + ".", "firmwareSet");
+                throw new OperationErrorException("Invalid FirmwareSet for bootloader " + _deviceInfo.BootloaderVersion.Value + ".", ErrorCode.DevCheckBLVer);
             }
 
             _firmwareSet = firmwareSet;
 
             _currentOperation = DeviceOperation.UploadFirmware;
+            _requestEnded.Reset();
 
             StartNewOperation(new Operations.UploadFirmware(_comm, _firmware.FirmwareStream, ChunkSize));
 
@@ -318,6 +375,8 @@ namespace ZenraTo
             // marked invalid.
             _deviceInfo.ValidFirmwarePresent.IsValid = false;
             _deviceInfo.FwInfo.IsValid = false;
+
+            WaitForRequest();
         }
 
         public void EraseFirmware()
@@ -338,11 +397,14 @@ namespace ZenraTo
             }
 
             _currentOperation = DeviceOperation.EraseFirmware;
+            _requestEnded.Reset();
 
             StartNewOperation(new Operations.EraseFirmware(_comm));
 
             _deviceInfo.ValidFirmwarePresent.IsValid = false;
             _deviceInfo.FwInfo.IsValid = false;
+
+            WaitForRequest();
         }
 
         public void EnableFeature(Int128 key)
@@ -368,8 +430,11 @@ namespace ZenraTo
             }
 
             _currentOperation = DeviceOperation.EnableFeature;
+            _requestEnded.Reset();
 
             StartNewOperation(new Operations.EnableFeature(_comm, key));
+
+            WaitForRequest();
         }
 
         public void GetFeatures()
@@ -390,8 +455,11 @@ namespace ZenraTo
             }
 
             _currentOperation = DeviceOperation.GetFeatures;
+            _requestEnded.Reset();
 
             StartNewOperation(new Operations.GetFeatures(_comm));
+
+            WaitForRequest();
         }
 
         public void GetVersionHistory()
@@ -412,8 +480,11 @@ namespace ZenraTo
             }
 
             _currentOperation = DeviceOperation.GetVersionHistory;
+            _requestEnded.Reset();
 
             StartNewOperation(new Operations.GetVersionHistory(_comm));
+
+            WaitForRequest();
         }
 
         public void AbortCurrentOperation()
@@ -480,6 +551,28 @@ namespace ZenraTo
         protected bool _disposed = false;
 
         protected ManualResetEvent _closingComPort = new ManualResetEvent(true);
+
+        /// <summary>
+        /// Reset when a public operation starts its request, set when the request ends with the
+        /// exception (if any) that the blocked caller then throws.
+        /// </summary>
+        protected ManualResetEvent _requestEnded = new ManualResetEvent(true);
+        protected Exception _requestException = null;
+
+        /// <summary>
+        /// Blocks the public operation until its request (all chained stages) has ended and the
+        /// port is closed if it was closing; throws what the request ended with.
+        /// </summary>
+        protected void WaitForRequest()
+        {
+            _requestEnded.WaitOne();
+            _closingComPort.WaitOne();
+
+            if (_requestException != null)
+            {
+                throw _requestException;
+            }
+        }
 
         /// <summary>
         /// Runs when an operation finishes. _currentOperation is the request the user made, and
@@ -750,7 +843,7 @@ namespace ZenraTo
                     // Errors from a connect or reset stage, and program or lost-connection errors,
                     // leave the link unusable, so the port is closed and the device is marked
                     // disconnected.
-                    if (_operation is Operations.Connect || _operation is Operations.ResetDevice || e.ErrorType == OperationErrorType.Program || e.ErrorType == OperationErrorType.ConnectionLost)
+                    if (_operation is Operations.Connect || _operation is Operations.ResetDevice || e.ErrorType == OperationErrorType.ComPort || e.ErrorType == OperationErrorType.ConnectionLost)
                     {
                         _isConnected = false;
                         CloseComPort();
@@ -881,10 +974,11 @@ namespace ZenraTo
                     // Upload progress is split across the chained stages by remaining length.
                     // TotalLen is the longest remaining chain from the first stage, and
                     // RemainingLen is the longest remaining chain from the current stage, so the
-                    // first term is the share already done. Len / RemainingLen scales this stage's
-                    // own percent. For example, with TotalLen 1000, RemainingLen 600 and Len 200,
-                    // 50% of this stage gives 40 + 16.67 = 56.
-                    Progress = (int)((((TotalLen - RemainingLen) / TotalLen) * 100) + ((Len / RemainingLen) * e.ProgressPercent));
+                    // first term is the share already done. Len / TotalLen scales this stage's
+                    // own percent to its share of the whole. For example, with TotalLen 1000,
+                    // RemainingLen 600 and Len 200, 50% of this stage gives 40 + 10 = 50, and the
+                    // last stage at 100% gives 100.
+                    Progress = (int)(((TotalLen - RemainingLen) * 100 + Len * e.ProgressPercent) / TotalLen);
                     break;
                 default:
                     Progress = e.ProgressPercent;
@@ -948,6 +1042,8 @@ namespace ZenraTo
                 _operation = null;
             }
             _currentOperation = DeviceOperation.None;
+            _requestException = null;
+            _requestEnded.Set();
 
             if (OperationSuccess != null)
             {
@@ -988,6 +1084,8 @@ namespace ZenraTo
             // operation was aborted.
             DeviceOperation operation = _currentOperation;
             _currentOperation = DeviceOperation.None;
+            _requestException = new OperationErrorException(operation + " aborted.");
+            _requestEnded.Set();
 
             if (OperationAborted != null)
             {
@@ -1029,6 +1127,17 @@ namespace ZenraTo
 
             DeviceOperation operation = _currentOperation;
             _currentOperation = DeviceOperation.None;
+            // A failed link or a device that does not answer is a stream error; the rest carry the
+            // device's error code.
+            if (error == OperationErrorType.ComPort || error == OperationErrorType.ConnectionLost || error == OperationErrorType.DeviceNotFound)
+            {
+                _requestException = new StreamException(message);
+            }
+            else
+            {
+                _requestException = new OperationErrorException(message, errorCode);
+            }
+            _requestEnded.Set();
 
             if (OperationError != null)
             {
@@ -1062,7 +1171,7 @@ namespace ZenraTo
         {
             if (ProgressUpdate != null)
             {
-                object eventArgs = new DeviceProgressUpdateEventArgs(_currentOperation, progress);
+                object eventArgs = new OperationProgressUpdateEventArgs(progress);
 
                 if (EventReceiver != null)
                 {
@@ -1077,8 +1186,8 @@ namespace ZenraTo
 
         protected void OnProgressUpdate(object state)
         {
-            EventHandler<DeviceProgressUpdateEventArgs> tempEvent = ProgressUpdate;
-            DeviceProgressUpdateEventArgs eventArgs = (DeviceProgressUpdateEventArgs)state;
+            EventHandler<OperationProgressUpdateEventArgs> tempEvent = ProgressUpdate;
+            OperationProgressUpdateEventArgs eventArgs = (OperationProgressUpdateEventArgs)state;
 
             if (tempEvent != null)
             {

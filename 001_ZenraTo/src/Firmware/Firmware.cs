@@ -96,7 +96,7 @@ namespace ZenraTo.Firmware
         /// </summary>
         /// <param name="firmwareStream">Stream information.</param>
         public NormalFirmware(
-            ZenraTo.Firmware.FirmwareStream firmwareStream)
+            FirmwareStream firmwareStream)
             : base(firmwareStream)
         {
             this.IgnoreErrors = false;
@@ -118,7 +118,7 @@ namespace ZenraTo.Firmware
         /// </summary>
         /// <param name="firmwareStream">Stream information.</param>
         public VerificationFirmware(
-            ZenraTo.Firmware.FirmwareStream firmwareStream)
+            FirmwareStream firmwareStream)
             : base(firmwareStream)
         {
             // By default -1 means no fallback image on error.

@@ -68,12 +68,14 @@ namespace ZenraTo.Operations
         else
         {
           // Gather version history information in chunks until there is no more available.
+          // Start indexes count back from the most recent entry (0), so the next chunk starts at
+          // minus the number of entries already read.
           var versionHistoryChunk = response.GetVersionHistory();
           _versionHistoryList.AddRange(versionHistoryChunk);
           if (versionHistoryChunk.Length == _chunkSize)
           {
             SendCommand(new GetVersionHistoryCommand(
-          (short)_versionHistoryList.Count,
+          (short)-_versionHistoryList.Count,
           _chunkSize));
             return false;
           }

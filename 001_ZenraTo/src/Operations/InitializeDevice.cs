@@ -1,13 +1,12 @@
-using ZenraTo.Comm;
 using System;
 
 namespace ZenraTo.Operations
 {
 	sealed class InitializeDevice : Operation
 	{
-		public InitializeDevice( Comm.Comm comm ) : base( comm ) { }
+		public InitializeDevice( Comm comm ) : base( comm ) { }
 
-		public InitializeDevice( Comm.Comm comm, DeviceInitializer initData )
+		public InitializeDevice( Comm comm, DeviceInitializer initData )
 			: base( comm )
 		{
 			InitData = initData;

@@ -1,18 +1,19 @@
 using System;
+using Cyreza.EllaNor;
 
 namespace ZenraTo.Operations
 {
 	sealed class InvalidateInit : Operation
 	{
-		public InvalidateInit( Comm.Comm comm ) : base( comm ) { }
+		public InvalidateInit( Comm comm ) : base( comm ) { }
 
-		public InvalidateInit( Comm.Comm comm, EllaNor.Int128 deviceKey )
+		public InvalidateInit( Comm comm, Int128 deviceKey )
 			: base( comm )
 		{
 			DeviceKey = deviceKey;
 		}
 
-		public EllaNor.Int128 DeviceKey { get; set; }
+		public Int128 DeviceKey { get; set; }
 
 		protected override void StartOperation()
 		{

@@ -1,12 +1,18 @@
 using Cyreza.EllaNor;
 
 namespace ZenraTo.Operations {
-    sealed internal class GetDeviceInfo : Operation {
-        private const int deviceInfoRequests = 8;
+    /// <summary>
+    /// Reads the items of DeviceInfo whose update flag is set; items not flagged keep the values
+    /// they hold, and those values still steer the chain.
+    /// </summary>
+    sealed internal class UpdateDeviceInfo : Operation {
+        private int deviceInfoRequests;
         private int deviceInfoRequestIndex;
         public DeviceInfo DeviceInfo { get; private set; }
 
-        public GetDeviceInfo(Comm comm) : base(comm) { }
+        public UpdateDeviceInfo(Comm comm, DeviceInfo deviceInfo) : base(comm) {
+            DeviceInfo = deviceInfo;
+        }
 
         protected override void StartOperation() {
             if (!Comm.IsOpen) {
@@ -14,10 +20,18 @@ namespace ZenraTo.Operations {
             }
 
             deviceInfoRequestIndex = 0;
-            DeviceInfo = new DeviceInfo();
+            deviceInfoRequests = 0;
+            foreach (Command command in new[] { Command.GetVersion, Command.IsDeviceInitialized, Command.GetDeviceID, Command.GetDeviceName,
+                Command.IsUserFWValid, Command.GetHWRevision, Command.GetInitDateTime, Command.GetSerialNumber }) {
+                if (ToUpdate(command)) deviceInfoRequests++;
+            }
             // The chain always begins with the bootloader version, because later steps branch on
             // it.
-            BeginSendCommand(Command.GetVersion, 0);
+            if (ToUpdate(Command.GetVersion)) {
+                BeginSendCommand(Command.GetVersion, 0);
+            } else {
+                HandleStep(Command.GetVersion, null);
+            }
         }
 
         protected override bool HandleResponse(DeviceResponse response) {
@@ -26,29 +40,36 @@ namespace ZenraTo.Operations {
             // A NACK to any request ends the whole operation, and no partial details are returned
             // as success.
             if (response.IsNack) {
-                OperationFinished(OperationErrorType.DeviceComm, "Device responded with an unexpected " + response.GetErrorCode() + " error.");
+                OperationFinished(OperationErrorType.DeviceComm, response.GetErrorCode(), "Device responded with an unexpected " + response.GetErrorCode() + " error.");
                 return true;
             }
 
-            // The counter climbs by one per response against a total of 8, which only the full
-            // chain reaches; shorter chains finish before the bar fills.
+            // The counter climbs by one per response against the number of flagged items, which
+            // only the full chain reaches; shorter chains finish before the bar fills.
             OperationProgressUpdate(++deviceInfoRequestIndex, 0, deviceInfoRequests);
 
-            // Each response sends the next request, so requests run strictly one at a time and in
-            // this order.
-            switch (response.Command) {
+            HandleStep(response.Command, response);
+            return true;
+        }
+
+        /// <summary>
+        /// Stores the value from the response (none when the item was not flagged) and requests the
+        /// next item, so requests run strictly one at a time and in this order.
+        /// </summary>
+        private void HandleStep(Command command, DeviceResponse response) {
+            switch (command) {
                 case Command.GetVersion: {
-                        DeviceInfo.BootloaderVersion = response.GetVersion();
-                        SendCommand(Command.IsDeviceInitialized, 0);
+                        if (response != null) DeviceInfo.BootloaderVersion.Value = response.GetVersion();
+                        Request(Command.IsDeviceInitialized);
                         break;
                     }
 
                 case Command.IsDeviceInitialized: {
-                        DeviceInfo.IsInitialized = response.GetIsDeviceInitialized();
+                        if (response != null) DeviceInfo.IsInitialized.Value = response.GetIsDeviceInitialized();
                         // Old bootloaders below packed version 0x0100 on an uninitialized device
                         // report only version and init state, so the chain stops here.
-                        if (DeviceInfo.IsInitialized || DeviceInfo.BootloaderVersion.Packed >= 0x0100) {
-                            SendCommand(Command.GetDeviceID, 0);
+                        if (DeviceInfo.IsInitialized.Value || DeviceInfo.BootloaderVersion.Value.Packed >= 0x0100) {
+                            Request(Command.GetDeviceID);
                         } else {
                             OperationSuccess();
                         }
@@ -56,29 +77,29 @@ namespace ZenraTo.Operations {
                     }
 
                 case Command.GetDeviceID: {
-                        DeviceInfo.ID = response.GetDeviceId();
+                        if (response != null) DeviceInfo.ID.Value = response.GetDeviceID();
                         // Only bootloaders at packed version 0x0100 or later answer the name
                         // request; older ones go straight to the firmware validity check.
-                        if (DeviceInfo.BootloaderVersion.Packed >= 0x0100) {
-                            SendCommand(Command.GetDeviceName, 0);
+                        if (DeviceInfo.BootloaderVersion.Value.Packed >= 0x0100) {
+                            Request(Command.GetDeviceName);
                         } else {
-                            SendCommand(Command.IsUserFWValid, 0);
+                            Request(Command.IsUserFWValid);
                         }
                         break;
                     }
 
                 case Command.GetDeviceName: {
-                        DeviceInfo.DeviceName = response.GetDeviceName();
-                        SendCommand(Command.IsUserFWValid, 0);
+                        if (response != null) DeviceInfo.DeviceName.Value = response.GetDeviceName();
+                        Request(Command.IsUserFWValid);
                         break;
                     }
 
                 case Command.IsUserFWValid: {
-                        DeviceInfo.ValidFirmwarePresent = response.GetIsUserFwValid();
+                        if (response != null) DeviceInfo.ValidFirmwarePresent.Value = response.GetIsUserFwValid();
                         // Revision, setup date and serial number are only requested from an
                         // initialized device, so they remain unset otherwise.
-                        if (DeviceInfo.IsInitialized) {
-                            SendCommand(Command.GetHWRevision, 0);
+                        if (DeviceInfo.IsInitialized.Value) {
+                            Request(Command.GetHWRevision);
                         } else {
                             OperationSuccess();
                         }
@@ -86,29 +107,49 @@ namespace ZenraTo.Operations {
                     }
 
                 case Command.GetHWRevision: {
-                        DeviceInfo.HWRevision = response.GetHWRevision();
-                        SendCommand(Command.GetInitDateTime, 0);
+                        if (response != null) DeviceInfo.HWRevision.Value = response.GetHWRevision();
+                        Request(Command.GetInitDateTime);
                         break;
                     }
 
                 case Command.GetInitDateTime: {
-                        DeviceInfo.InitDateTime = response.GetInitDateTime();
-                        SendCommand(Command.GetSerialNumber, 0);
+                        if (response != null) DeviceInfo.InitDateTime.Value = response.GetInitDateTime();
+                        Request(Command.GetSerialNumber);
                         break;
                     }
 
                 case Command.GetSerialNumber: {
-                        DeviceInfo.SerialNumber = response.GetSerialNumber();
+                        if (response != null) DeviceInfo.SerialNumber.Value = response.GetSerialNumber();
                         OperationSuccess();
                         break;
                     }
 
                 default:
-                    OperationFinished(OperationErrorType.DeviceComm, "Unexpected response to command " + response.Command + " received. Command " + response.Command + " was not sent.");
+                    OperationFinishedUnexpectedResponseError(command);
                     break;
             }
+        }
 
-            return true;
+        /// <summary>Sends the request for a flagged item, or goes on with the value held.</summary>
+        private void Request(Command command) {
+            if (ToUpdate(command)) {
+                SendCommand(command, 0);
+            } else {
+                HandleStep(command, null);
+            }
+        }
+
+        private bool ToUpdate(Command command) {
+            switch (command) {
+                case Command.GetVersion: return DeviceInfo.BootloaderVersion.ToUpdate;
+                case Command.IsDeviceInitialized: return DeviceInfo.IsInitialized.ToUpdate;
+                case Command.GetDeviceID: return DeviceInfo.ID.ToUpdate;
+                case Command.GetDeviceName: return DeviceInfo.DeviceName.ToUpdate;
+                case Command.IsUserFWValid: return DeviceInfo.ValidFirmwarePresent.ToUpdate;
+                case Command.GetHWRevision: return DeviceInfo.HWRevision.ToUpdate;
+                case Command.GetInitDateTime: return DeviceInfo.InitDateTime.ToUpdate;
+                default: return DeviceInfo.SerialNumber.ToUpdate;
+            }
         }
     }
 }
