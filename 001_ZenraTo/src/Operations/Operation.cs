@@ -270,13 +270,22 @@ namespace ZenraTo.Operations
 
         protected void StartTimeoutTimer(int msTimeout)
         {
+            // A send from a thread of the operation's own can still run after a Dispose.
+            if (_disposed)
+            {
+                return;
+            }
+
             _timeoutDue = Environment.TickCount + msTimeout;
             _timeoutTimer.Start(msTimeout);
         }
 
         protected void StopTimeoutTimer()
         {
-            _timeoutTimer.Stop();
+            if (!_disposed)
+            {
+                _timeoutTimer.Stop();
+            }
         }
 
         protected void OperationSuccess()
