@@ -244,14 +244,14 @@ namespace ZenraTo
             _currentOperation = DeviceOperation.Connect;
             _requestEnded.Reset();
 
-            StartNewOperation(new Operations.Connect(_comm, DeviceResetter, ConnectRetries));
-
-            // Cached device info is invalidated after the connect starts, so a Start that throws
-            // leaves the cached info untouched.
+            // Cached device info is invalidated before the connect starts: the chained info read
+            // may end before this thread goes on.
             _deviceInfo.InvalidateAll();
 
             // 10% is the base for the connect progress mapping in operation_ProgressUpdate.
             CurrentOperationProgressUpdate(10);
+
+            StartNewOperation(new Operations.Connect(_comm, DeviceResetter, ConnectRetries));
 
             WaitForRequest();
         }
@@ -369,12 +369,12 @@ namespace ZenraTo
             _currentOperation = DeviceOperation.UploadFirmware;
             _requestEnded.Reset();
 
-            StartNewOperation(new Operations.UploadFirmware(_comm, _firmware.FirmwareStream, ChunkSize));
-
             // The firmware state is unknown once an upload has started, so the cached values are
-            // marked invalid.
+            // marked invalid (before the start: the chain may end before this thread goes on).
             _deviceInfo.ValidFirmwarePresent.IsValid = false;
             _deviceInfo.FwInfo.IsValid = false;
+
+            StartNewOperation(new Operations.UploadFirmware(_comm, _firmware.FirmwareStream, ChunkSize));
 
             WaitForRequest();
         }
@@ -399,10 +399,10 @@ namespace ZenraTo
             _currentOperation = DeviceOperation.EraseFirmware;
             _requestEnded.Reset();
 
-            StartNewOperation(new Operations.EraseFirmware(_comm));
-
             _deviceInfo.ValidFirmwarePresent.IsValid = false;
             _deviceInfo.FwInfo.IsValid = false;
+
+            StartNewOperation(new Operations.EraseFirmware(_comm));
 
             WaitForRequest();
         }
