@@ -85,6 +85,12 @@ namespace ZenraTo
         /// <summary>Gets or sets oscillator details.</summary>
         public DeviceInfoValue<OscInfo> OscInfo { get; set; }
 
+        /// <summary>Gets the assembly revision: the hardware revision read from the device, wrapped in an AssemblyRevision.</summary>
+        public DeviceInfoValue<AssemblyRevision> AssemblyRev
+        {
+            get { return new DeviceInfoValue<AssemblyRevision> { Value = this.HWRevision.IsValid ? new AssemblyRevision { HwRevision = this.HWRevision.Value } : null }; }
+        }
+
         /// <summary>Initializes a new instance of the DeviceInfo class.</summary>
         public DeviceInfo()
         {

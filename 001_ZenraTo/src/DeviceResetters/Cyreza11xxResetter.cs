@@ -5,6 +5,12 @@ namespace ZenraTo.DeviceResetters {
     public sealed class Cyreza11xxResetter : DeviceResetter {
         public Cyreza11xxResetter() : this(0) { }
 
+        /// <summary>
+        /// For a device reached over a stream whose owner chose the speed (a Bluetooth LE UART has
+        /// none): one reset pass, at the Bluetooth default rate, which only times the waits.
+        /// </summary>
+        public Cyreza11xxResetter(System.IO.Stream stream) : this(115200) { }
+
         public Cyreza11xxResetter(int baudRate) {
             // Zero or a negative rate means none was given, so the whole standard list is tried
             // instead of a single rate.

@@ -29,20 +29,20 @@ public class CyrezaDevice : IDisposable
     public DeviceImage DeviceImage { get; set; }
     public bool DeviceConnected { get; set; }
     public DeviceInfo DeviceInfo { get; set; }
-    public ZenraTo Bootloader { get; set; }
+    public ZenraTo.ZenraTo Bootloader { get; set; }
     private System.IO.Stream _stream { get; set; }
     private SerialPort _serialPort { get; set; }
 
     public CyrezaDevice(System.IO.Stream stream, bool isBle = false)
     {
         _stream = stream;
-        Bootloader = new ZenraTo();
+        Bootloader = new ZenraTo.ZenraTo();
     }
     public CyrezaDevice(string comPort, int baudRate)
     {
         ComPort = comPort;
         PreferredBaudrate = baudRate;
-        Bootloader = new ZenraTo();
+        Bootloader = new ZenraTo.ZenraTo();
     }
 
     public async Task ConnectToDeviceAsync(CommRtsControl commRtsControl = CommRtsControl.RTS)
@@ -255,7 +255,7 @@ public class CyrezaDevice : IDisposable
         return ushort.Parse(idString, System.Globalization.NumberStyles.HexNumber);
     }
 
-    private ushort? ExtractIdFromDeviceName(string deviceName)
+    internal static ushort? ExtractIdFromDeviceName(string deviceName)
     {
         if (deviceName == null)
         {

@@ -22,7 +22,7 @@ namespace BridaVan
         public bool DeviceConnected = false;
         public bool DeviceIsActive { get { return Bootloader.IsActive; } }
         public DeviceInfo DeviceInfo;
-        public ZenraTo Bootloader;
+        public ZenraTo.ZenraTo Bootloader;
         private bool disposed = false;
         public Device Device;
         public string ComPort;
@@ -35,7 +35,7 @@ namespace BridaVan
         public CyrezaDeviceSession(NLog.Logger logger)
         {
             _logger = logger;
-            Bootloader = new ZenraTo();
+            Bootloader = new ZenraTo.ZenraTo();
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace BridaVan
                     DeviceID = 0;
                 }
 
-                CyrezaDevice dm = new CyrezaDevice() { ComPort = comPortName, PreferredBaudrate = baud.Speed, DeviceID = DeviceID.Value };
+                CyrezaDevice dm = new CyrezaDevice(comPortName, baud.Speed) { DeviceID = DeviceID.Value };
 
                 try
                 {
