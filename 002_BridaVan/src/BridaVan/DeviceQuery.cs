@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using NLog;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
-using BridaVan.Converters;
 
 namespace BridaVan;
 

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using Prism.Commands;
 using Prism.Mvvm;
-using BridaVan.Converters;
 using BridaVan.Properties;
 
 namespace BridaVan.ViewModels

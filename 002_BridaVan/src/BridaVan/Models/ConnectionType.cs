@@ -1,4 +1,4 @@
-namespace BridaVan.Converters
+namespace BridaVan
 {
     /// <summary>
     /// A connection type the manual connection dialog offers ("COM Port" or "TCP/IP").

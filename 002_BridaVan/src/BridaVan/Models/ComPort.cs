@@ -1,4 +1,4 @@
-namespace BridaVan.Converters
+namespace BridaVan
 {
     /// <summary>
     /// A serial port the manual connection dialog lists, by its name (e.g. COM3).

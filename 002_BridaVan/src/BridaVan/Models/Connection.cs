@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-namespace BridaVan.Converters
+namespace BridaVan
 {
     /// <summary>
     /// The baud rates a device's firmware may run at, lowest first, the same list the Windows Forms

@@ -1,4 +1,4 @@
-namespace BridaVan.Converters
+namespace BridaVan
 {
     /// <summary>
     /// The kind of link a listed device is reached over.

@@ -1,4 +1,4 @@
-namespace BridaVan.Converters
+namespace BridaVan
 {
     /// <summary>
     /// A firmware baud rate as the baud rate lists show it. Speed 0 means none was chosen: the
