@@ -162,7 +162,7 @@ namespace BridaVan.Properties {
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("1000")]
+        [global::System.Configuration.DefaultSettingValueAttribute("300")]
         public int InterbyteTimeout {
             get {
                 return ((int)(this["InterbyteTimeout"]));
