@@ -116,6 +116,12 @@ namespace BridaVan.Tests
             new Thread(() => Device.Serve(_deviceEnd)) { IsBackground = true }.Start();
         }
 
+        /// <summary>Sends a packet to the host as one more device answer (Fault sees it too).</summary>
+        public void Answer(byte[] packet)
+        {
+            new PacketStream(_deviceEnd).SendPacket(packet);
+        }
+
         /// <summary>Connects, and waits until the connect's progress events have come (they come from the thread pool).</summary>
         public void Connect()
         {

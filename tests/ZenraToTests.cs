@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Cyreza.EllaNor;
@@ -257,6 +258,10 @@ namespace BridaVan.Tests
                 Assert.IsType<OperationErrorException>(thrown);
                 Assert.False(rig.Zenra.IsActive);
                 Assert.Null(rig.Device.Firmware);
+
+                // The answer to the chunk in flight comes after the abort: the next request does not take it.
+                StandInRig.Run(() => rig.Zenra.UpdateDeviceInfo());
+                Assert.True(rig.Zenra.IsConnected);
             }
         }
 
@@ -345,6 +350,53 @@ namespace BridaVan.Tests
 
                 Assert.Equal(ErrorCode.Sequence, ex.ErrorCode);
                 Assert.Equal(1, rig.Answered.Count(c => c == Command.SendChunk));
+            }
+        }
+
+        /// <summary>The device answers Connect twice, as it does to a resent Connect: the second answer is dropped.</summary>
+        [Fact]
+        public void RepeatedAnswerDoesNotFailTheNextStage()
+        {
+            using (var rig = new StandInRig())
+            {
+                bool repeated = false;
+                rig.Fault = packet =>
+                {
+                    if (!repeated && (packet[0] & 0x3F) == (byte)Command.Connect)
+                    {
+                        repeated = true;
+                        rig.Answer(packet);
+                    }
+                    return packet;
+                };
+
+                rig.Connect();
+
+                Assert.True(rig.Zenra.GetDeviceInfo().SerialNumber.IsValid);
+            }
+        }
+
+        /// <summary>The second image's stream was closed under the set: its stage cannot start, and the blocked caller gets the error.</summary>
+        [Fact]
+        public void ChainedStageThatCannotStartEndsTheRequest()
+        {
+            using (var rig = new StandInRig())
+            {
+                rig.Connect();
+                var closed = new MemoryStream(FirmwareFiles.Image(40, 2));
+                var set = new FirmwareSet
+                {
+                    BootloaderVersionRuleset = new[] { new BootloaderVersionRule { FirmwareIndex = 0 } },
+                    FirmwareList = new Firmware[]
+                    {
+                        new NormalFirmware(new FirmwareStream(new MemoryStream(FirmwareFiles.Image(40, 1)))) { NextFirmwareIndex = 1 },
+                        new NormalFirmware(new FirmwareStream(closed)),
+                    },
+                };
+                closed.Dispose();
+
+                Assert.Throws<OperationErrorException>(() => StandInRig.Run(() => rig.Zenra.UploadFirmware(set)));
+                Assert.False(rig.Zenra.IsActive);
             }
         }
 

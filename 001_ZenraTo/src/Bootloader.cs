@@ -112,6 +112,7 @@ namespace ZenraTo
             // parameterless Connect calls.
             ComPortName = comPortName;
             BaudRate = baudRate;
+            _comm.Stream = null;
             Connect();
         }
 
@@ -1166,6 +1167,9 @@ namespace ZenraTo
 
         private void StartNewOperation(IOperation op)
         {
+            // Only a chained stage finds the stage before it still set.
+            bool chained = _operation != null;
+
             // Handlers are attached before Start so that events raised during start are not
             // missed.
             op.Finished += operation_Finished;
@@ -1191,6 +1195,13 @@ namespace ZenraTo
             catch (Exception e)
             {
                 _logger.DebugException("Exception", e);
+                // A chained stage starts on the engine's thread, where nobody would catch it: its
+                // request ends with the error instead (a link failure as ComPort).
+                if (chained)
+                {
+                    CurrentOperationError(_comm.IsOpen ? OperationErrorType.Operation : OperationErrorType.ComPort, e.Message);
+                    return;
+                }
                 _operation.Dispose();
                 _operation = null;
                 // When Start fails, _operation is cleared and the exception is passed to the

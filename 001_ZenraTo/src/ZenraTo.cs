@@ -840,7 +840,7 @@ namespace ZenraTo
                 case DeviceOperation.GetVersionHistory:
                 case DeviceOperation.UploadFirmware:
                 case DeviceOperation.EraseFirmware:
-                    // Errors from a connect or reset stage, and program or lost-connection errors,
+                    // Errors from a connect or reset stage, and port or lost-connection errors,
                     // leave the link unusable, so the port is closed and the device is marked
                     // disconnected.
                     if (_operation is Operations.Connect || _operation is Operations.ResetDevice || e.ErrorType == OperationErrorType.ComPort || e.ErrorType == OperationErrorType.ConnectionLost)
@@ -1197,11 +1197,16 @@ namespace ZenraTo
 
         /// <summary>
         /// Wires the handlers and timeouts, then starts the stage. Connect stages use the shorter
-        /// MinRxTimeoutOnConnect. If Start throws, the stage is disposed and cleared so the
-        /// instance returns to idle before the exception propagates.
+        /// MinRxTimeoutOnConnect. If the first stage's Start throws, the stage is disposed and
+        /// cleared so the instance returns to idle before the exception propagates. A chained
+        /// stage starts on the engine's thread, where nobody would catch it: its request ends
+        /// with the error instead (a link failure as ComPort), and the blocked caller throws it.
         /// </summary>
         protected void StartNewOperation(IOperation op)
         {
+            // Only a chained stage finds the stage before it still set.
+            bool chained = _operation != null;
+
             op.Finished += new EventHandler<OperationFinishedEventArgs>(operation_Finished);
             op.Error += new EventHandler<OperationErrorEventArgs>(operation_Error);
             op.ProgressUpdate += new EventHandler<OperationProgressUpdateEventArgs>(operation_ProgressUpdate);
@@ -1225,6 +1230,11 @@ namespace ZenraTo
             catch (Exception ex)
             {
                 _logger.DebugException("Exception", ex);
+                if (chained)
+                {
+                    CurrentOperationError(_comm.IsOpen ? OperationErrorType.Operation : OperationErrorType.ComPort, ex.Message);
+                    return;
+                }
                 _operation.Dispose();
                 _operation = null;
                 throw;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using NLog;
@@ -21,6 +22,8 @@ namespace ZenraTo.Operations
         private TimeoutTimer _timeoutTimer;
         private int _timeoutDue;
         private DeviceCommand _lastCommand;
+        /// <summary>The commands this stage has sent whose answer has not come yet.</summary>
+        private readonly HashSet<Command> _awaitedAnswers = new HashSet<Command>();
         private int _processingTime;
         private bool _disposed;
 
@@ -83,6 +86,7 @@ namespace ZenraTo.Operations
 
                 _txRetryCount = MaxTxRetries;
                 _rxRetryCount = MaxRxRetries;
+                _awaitedAnswers.Clear();
                 IsActive = true;
                 Comm.PacketReceived += Comm_PacketReceived;
                 Comm.CommError += Comm_CommError;
@@ -263,6 +267,10 @@ namespace ZenraTo.Operations
             _processingTime = processingTime;
             _txRetryCount = txRetries;
             _rxRetryCount = MaxRxRetries;
+            lock (_syncRoot)
+            {
+                _awaitedAnswers.Add(command.Command);
+            }
 
             _logger.Trace("Tx: {0}", command);
             Send(() => Comm.SendPacket(packet), packet.Length + Comm.FramingBytesCount);
@@ -450,6 +458,14 @@ namespace ZenraTo.Operations
                 {
                     DeviceResponse response = new DeviceResponse(packet);
                     _logger.Trace("Rx: {0}", response);
+                    // An answer to a command this stage has not sent, or a second answer to one it
+                    // has (one it resent), belongs to an earlier command: it is dropped, and the
+                    // wait goes on.
+                    if (response.IsValid && (response.Command != Command.Unknown) && !_awaitedAnswers.Remove(response.Command))
+                    {
+                        _logger.Trace("Rx: ~ Dropped, no answer to {0} awaited ~", response.Command);
+                        continue;
+                    }
                     StopTimeoutTimer();
                     if (!HandleResponse(response) && IsActive && !_timeoutTimer.IsActive)
                     {
