@@ -69,7 +69,10 @@ namespace BridaVan.Tests
         public void Version3FileHoldsOneImageForEveryBootloader()
         {
             byte[] image = FirmwareFiles.Image(40, 0x10);
-            using (var file = new FirmwareFile(FirmwareFiles.Version3(0x1130, image)))
+            string path = FirmwareFiles.Version3(0x1130, image);
+            // Another reader holds the file open: it is still read.
+            using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (var file = new FirmwareFile(path))
             {
                 file.Open();
 

@@ -30,6 +30,8 @@ namespace BridaVan.Tests
             frame[2] ^= 0x01;
 
             Assert.Throws<OperationErrorException>(() => new PacketStream(new MemoryStream(frame)).GetPacket());
+            // A frame too short to hold its CRC is refused the same way.
+            Assert.Throws<OperationErrorException>(() => new PacketStream(new MemoryStream(new byte[] { 0x55, 0x55, 0x46, 0x04 })).GetPacket());
         }
     }
 }

@@ -266,14 +266,17 @@ namespace BridaVan.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void BootloaderInitializesDevice(bool alreadyInitialized)
+        [InlineData(false, 16)]
+        [InlineData(true, 16)]
+        [InlineData(false, 0)]
+        public void BootloaderInitializesDevice(bool alreadyInitialized, byte bootloaderMinor)
         {
             using (var rig = new StandInRig())
             using (var bootloader = new Bootloader())
             {
                 rig.Device.IsInitialized = alreadyInitialized;
+                // Bootloaders before 2.1 have no ports config.
+                rig.Device.BootloaderVersion = new Version16(2, bootloaderMinor);
                 var ended = new AutoResetEvent(false);
                 DeviceOperationErrorEventArgs error = null;
                 bootloader.OperationSuccess += (sender, e) => ended.Set();
@@ -284,7 +287,7 @@ namespace BridaVan.Tests
                 var init = new DeviceInitializer(rig.Device.BootloaderVersion)
                 {
                     ID = 0x1131, HwRevision = new Version16(1, 2), InitDateTime = new DeviceDateTime(new DateTime(2024, 5, 6)),
-                    DeviceName = "Initialized", SerialNumber = "SN42", PortsConfig = new PortsConfig(null),
+                    DeviceName = "Initialized", SerialNumber = "SN42", PortsConfig = bootloaderMinor >= 1 ? new PortsConfig(null) : null,
                     AesKey = new Int128(new byte[16]), AesIv = new Int128(new byte[16]),
                 };
                 init.GenerateRandomKeys();

@@ -330,7 +330,7 @@ namespace ZenraTo
                     Thread.Sleep(10);
                     continue;
                 }
-                catch (Exception ex) when (ex is OperationErrorException || ex is ArgumentOutOfRangeException)
+                catch (OperationErrorException)
                 {
                     // CRC mismatch, or a frame too short to hold one.
                     if (this.IsOpen)
@@ -643,7 +643,7 @@ namespace ZenraTo
                 try
                 {
                     // Reading stops after one complete packet so PacketReceived fires once per
-                    // packet; remaining bytes wait for the next DataReceived.
+                    // packet; remaining bytes are read by the handler queued again below.
                     while ((!foundPacket) && port.IsOpen && (port.BytesToRead > 0))
                     {
                         foundPacket = this.ProcessByteIn((byte)port.ReadByte());
@@ -668,6 +668,8 @@ namespace ZenraTo
             {
                 // Fired outside the lock so handlers can call GetPacket without deadlocking.
                 this.FirePacketReceivedEvent();
+                // Bytes of a next packet that came in the same burst raise no new DataReceived.
+                ThreadPool.QueueUserWorkItem(new WaitCallback(this.ComPortDataReceivedHandler), sender);
             }
         }
 
@@ -732,19 +734,22 @@ namespace ZenraTo
                 }
             }
 
-            // This always disposes the current _comPort, even when a different port was passed in.
-            if (_comPort != null)
+            // The port passed in is disposed; _comPort is cleared only when it is that port.
+            if (port != null)
             {
                 try
                 {
-                    _comPort.Dispose();
+                    port.Dispose();
                 }
                 catch (Exception ex)
                 {
                     _logger.DebugException("Exception", ex);
                 }
 
-                _comPort = null;
+                if (port == _comPort)
+                {
+                    _comPort = null;
+                }
             }
         }
 

@@ -288,7 +288,8 @@ namespace ZenraTo
 		{
 			get
 			{
-				return ( PortsConfig != null && PortsConfig.IsValid );
+				// Bootloaders before 2.1 have no ports config in their record.
+				return ( BootloaderVersion < new Version16( 2, 1 ) || ( PortsConfig != null && PortsConfig.IsValid ) );
 			}
 		}
 	}

@@ -196,7 +196,7 @@ namespace ZenraTo
                 }
             }
 
-            // A packet shorter than two bytes makes CheckAndRemoveCrc index out of range.
+            // A packet shorter than two bytes cannot hold its CRC and is refused like a mismatch.
             if (!CheckAndRemoveCrc(clean))
             {
                 throw new OperationErrorException("CRC mismatch");
@@ -207,6 +207,11 @@ namespace ZenraTo
 
         private bool CheckAndRemoveCrc(List<byte> packet)
         {
+            if (packet.Count < 2)
+            {
+                return false;
+            }
+
             // The last two bytes are the CRC, high byte first, matching SendPacket.
             var receivedCrc = (UInt16)((packet[packet.Count - 2] << 8) | (packet[packet.Count - 1] & 0xFF));
             packet.RemoveRange(packet.Count - 2, 2);

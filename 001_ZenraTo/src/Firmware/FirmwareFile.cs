@@ -74,7 +74,7 @@ namespace ZenraTo.Firmware
 
             // The file stays open after Open because every FirmwareStream in the set reads from it
             // lazily.
-            _file = File.Open(Path, FileMode.Open);
+            _file = File.Open(Path, FileMode.Open, FileAccess.Read, FileShare.Read);
             _disposed = false;
 
             // Validate file header

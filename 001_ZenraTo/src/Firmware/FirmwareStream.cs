@@ -75,10 +75,10 @@ namespace ZenraTo.Firmware
             byte[] bytes = new byte[Length];
             Position = 0;
             // The cast limits this to windows under 2 GB; the copy is wrapped as read-only with
-            // offset 0.
+            // offset 0 and keeps the encryption mode.
             Read(bytes, 0, (int)Length);
 
-            return new FirmwareStream(new MemoryStream(bytes, false));
+            return new FirmwareStream(new MemoryStream(bytes, false), -1, -1, EncryptionMode);
         }
 
         public int Read(byte[] buffer, int offset, int count)

@@ -87,6 +87,7 @@ namespace ZenraTo.Operations
             }
 
             _connected = false;
+            _resetterBaudRateIndex = 0;
             // The caller's speed is saved here, because the port may be switched to resetter
             // speeds and is restored to this value once the device answers.
             _requestedBaudRate = this.Comm.BaudRate;
@@ -393,13 +394,14 @@ namespace ZenraTo.Operations
                 }
                 catch (IOException exc)
                 {
-                    // An I/O error during reset moves on to the next speed.
+                    // An I/O error during reset moves on to the next speed, reopening the port at it.
                     _logger.DebugException("Exception", exc);
+                    this.Comm.ClosePort();
                     _resetterBaudRateIndex++;
                     continue;
                 }
 
-                // The index only grows, so each speed is tried at most once by this instance.
+                // The index only grows, so each speed is tried at most once by each start.
                 _resetterBaudRateIndex++;
                 // The port still runs at the resetter speed, so a reply here leads HandleResponse
                 // to switch to the requested speed.

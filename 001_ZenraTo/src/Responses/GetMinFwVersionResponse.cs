@@ -18,6 +18,10 @@ namespace ZenraTo.Responses
 
         public Version24 GetMinFwVer()
         {
+            if (IsNack)
+                throw new InvalidOperationException("Response in not an ACK.");
+            if (IsInvalid)
+                throw new InvalidOperationException("Response is not valid.");
             // Empty data yields a default Version24.
             if (_data.Length == 0)
                 return new Version24();
