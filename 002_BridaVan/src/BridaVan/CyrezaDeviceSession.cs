@@ -54,6 +54,8 @@ namespace BridaVan
             {
                 return dd.GetDevice(cyrezaDevice.ComPort, cyrezaDevice.PreferredBaudrate, cyrezaDevice.DeviceID, commRtsControl);
             });
+            // A device opened after an earlier dispose must be closed by the next Dispose.
+            disposed = false;
 
             await Task.Run(() =>
             {
@@ -175,8 +177,7 @@ namespace BridaVan
                 }
                 catch (OperationErrorException e)
                 {
-                    // Operation and stream failures close the device before the next rate is
-                    // tried. Other exceptions are only logged before the loop moves on.
+                    // Every failure closes the device before the next rate is tried.
                     DisposeDevice();
                     _logger.Error(e, "Error connecting to device. " + e.Message);
                 }
@@ -187,6 +188,7 @@ namespace BridaVan
                 }
                 catch (Exception e)
                 {
+                    DisposeDevice();
                     _logger.Error(e, "Exception: " + e.Message);
                 }
             }
@@ -214,33 +216,38 @@ namespace BridaVan
             // ReadLine reads up to the "\r\r>" prompt, so one call returns the whole reply.
             newPort.NewLine = "\r\r>";
             id = null;
-            await Task.Run(() =>
+            try
             {
-                // test without ID
-                newPort.Write("?\r");
-                Task.Delay(1000).Wait();
-
-                try
+                await Task.Run(() =>
                 {
-                    // A reply that starts with the echoed "?" triggers the ID query. A timeout
-                    // leaves id null, and the caller then treats it as 0.
-                    if (newPort.ReadLine().StartsWith("?"))
-                    {
-                        // .Result blocks this worker thread until GetID finishes, so the port is
-                        // not closed under it.
-                        id = GetID(newPort).Result;
-                    }
-                }
-                catch (TimeoutException)
-                {
-                    if (newPort.IsOpen)
-                    {
-                        newPort.Close();
-                    }
-                }
-            });
+                    // test without ID
+                    newPort.Write("?\r");
+                    Task.Delay(1000).Wait();
 
-            newPort.Close();
+                    try
+                    {
+                        // A reply that starts with the echoed "?" triggers the ID query. A timeout
+                        // leaves id null, and the caller then treats it as 0.
+                        if (newPort.ReadLine().StartsWith("?"))
+                        {
+                            // GetResult blocks this worker thread until GetID finishes, so the port
+                            // is not closed under it, and rethrows its TimeoutException unwrapped.
+                            id = GetID(newPort).GetAwaiter().GetResult();
+                        }
+                    }
+                    catch (TimeoutException)
+                    {
+                        if (newPort.IsOpen)
+                        {
+                            newPort.Close();
+                        }
+                    }
+                });
+            }
+            finally
+            {
+                newPort.Close();
+            }
             return id;
         }
 
@@ -322,6 +329,7 @@ namespace BridaVan
             {
                 // this isn't best logic for this, but least thought-intensive
                 _logger.Info("Port already in use.");
+                throw;
             }
         }
 
@@ -425,7 +433,8 @@ namespace BridaVan
         {
             // The first call reaches DisposeDevice while disposed is still false, and that call
             // re-enters here. Device is already null by then, so the nested pass does nothing.
-            // Later calls skip straight to setting the flag.
+            // Later calls skip straight to setting the flag, until ConnectToDeviceAsync opens a
+            // new device and clears it.
             if (!disposed)
             {
                 DisposeDevice();
