@@ -61,6 +61,8 @@ public class CyrezaDevice : IDisposable
             Device = await Task.Run(() => deviceDiscoverer.GetDevice(this.ComPort, PreferredBaudrate, this.DeviceID, commRtsControl));
             _stream = deviceDiscoverer.VariableStream;
         }
+        // A device opened after an earlier dispose must be closed by the next Dispose.
+        _disposed = false;
 
         Bootloader.MinTxTimeout = Settings.Default.MinTxTimeout;
         Bootloader.MinRxTimeout = Settings.Default.MinRxTimeout;
@@ -148,6 +150,7 @@ public class CyrezaDevice : IDisposable
             }
             catch (System.Exception e)
             {
+                DisposeDevice();
                 _logger.Error(e, "Exception " + e.Message);
             }
         }
@@ -196,25 +199,31 @@ public class CyrezaDevice : IDisposable
         id = null;
 
         // Check for device with ?
-        await Task.Run(() =>
+        try
         {
-            newPort.Write("?\r");
-            Task.Delay(1000);
-            try
+            await Task.Run(() =>
             {
-                if (newPort.ReadLine().StartsWith("?"))
+                newPort.Write("?\r");
+                Task.Delay(1000).Wait();
+                try
                 {
-                    id = GetID(newPort).Result;
+                    if (newPort.ReadLine().StartsWith("?"))
+                    {
+                        id = GetID(newPort).GetAwaiter().GetResult();
+                    }
                 }
-            }
-            catch (System.TimeoutException)
-            {
-                if (newPort.IsOpen)
-                    newPort.Close();
-            }
-        });
-
-        newPort.Close();
+                // A serial number without a hex ID in its first four characters leaves id null, as a timeout does.
+                catch (System.Exception e) when (e is System.TimeoutException || e is FormatException || e is ArgumentOutOfRangeException)
+                {
+                    if (newPort.IsOpen)
+                        newPort.Close();
+                }
+            });
+        }
+        finally
+        {
+            newPort.Close();
+        }
         return id;
     }
 
@@ -292,6 +301,7 @@ public class CyrezaDevice : IDisposable
         catch (NullReferenceException)
         {
             _logger.Info("Port already in use.");
+            throw;
         }
     }
     public void DisposeDevice()
