@@ -131,9 +131,9 @@ namespace BridaVan.ViewModels
         }
 
         /// <summary>
-        /// An ID of 0 means the last requested device. Stable releases come first, then beta
-        /// releases if the user opted in, then private-key releases. Only entries with a URL are
-        /// kept, and the first one is preselected.
+        /// An ID of 0 means the last requested device; with none requested yet, the list is only
+        /// cleared. Stable releases come first, then beta releases if the user opted in, then
+        /// private-key releases. Only entries with a URL are kept, and the first one is preselected.
         /// </summary>
         public async Task RefreshUpdates(ushort deviceID = 0)
         {
@@ -141,7 +141,11 @@ namespace BridaVan.ViewModels
             IxtaVelUpdates.Clear();
             if (deviceID == 0)
             {
-                await RefreshUpdates(_lastConnectedId);
+                if (_lastConnectedId != 0)
+                {
+                    await RefreshUpdates(_lastConnectedId);
+                }
+                IsSearching = false;
                 return;
             }
 
@@ -153,7 +157,7 @@ namespace BridaVan.ViewModels
             {
                 if (await api.HasUpdates(deviceID))
                 {
-                    // An ArgumentNullException while building the list is swallowed and leaves the
+                    // An ArgumentNullException while building the list is logged and leaves the
                     // list as cleared above.
                     try
                     {
@@ -200,11 +204,15 @@ namespace BridaVan.ViewModels
                             new ObservableCollection<IxtaVelFirmware>(IxtaVelUpdates.Where(x => !string.IsNullOrEmpty(x.URL)).ToList());
 
                         // Because of the append order, the first entry is a stable release
-                        // whenever one exists.
-                        IxtaVelUpdateInput = _ixtaVelUpdates[0];
+                        // whenever one exists. With no entry left, the selection is kept.
+                        if (_ixtaVelUpdates.Count > 0)
+                        {
+                            IxtaVelUpdateInput = _ixtaVelUpdates[0];
+                        }
                     }
-                    catch (ArgumentNullException)
+                    catch (ArgumentNullException e)
                     {
+                        _logger.Error(e, "Could not get updates for: " + deviceID);
                     }
                 }
                 else
