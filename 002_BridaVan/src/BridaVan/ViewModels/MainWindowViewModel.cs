@@ -460,14 +460,14 @@ namespace BridaVan.ViewModels
             else
             {
                 // The icon animation runs on a pool thread and is cancelled only after the result
-                // has been handled.
+                // has been handled; the result's icon is set again once it has stopped.
                 IsConnecting = true;
 
                 // Create a connection animation on a separate thread
                 CancellationTokenSource tokenSource = new CancellationTokenSource();
                 CancellationToken ct = tokenSource.Token;
 
-                Task.Run(() => ConnectAnimation(ct), tokenSource.Token);
+                Task animation = Task.Run(() => ConnectAnimation(ct));
 
                 await Connect();
 
@@ -503,8 +503,10 @@ namespace BridaVan.ViewModels
                     DeviceConnected = true;
                 }
 
-                // Abort animation
+                // Abort animation, wait for its last flip, then show the result's icon again
                 tokenSource.Cancel();
+                await animation;
+                DeviceConnected = _deviceConnected;
 
             }
 
@@ -686,12 +688,20 @@ namespace BridaVan.ViewModels
 
             startStopAnimation(true);
 
-            // Update firmware
-            ushort deviceId = ushort.Parse(CyrezaDeviceInput.DeviceInfo.ID.Value.ToString("X"));
-            // This uses the same hex-digits-as-decimal ID as Connect. It throws FormatException
-            // for IDs that Connect would have rejected.
-            await FirmwareSelectionViewModel.GetInstance().api.Download(_ixtaVelUpdateInput, deviceId);
-            await uploadSession.UploadFirmware(_ixtaVelUpdateInput.FirmwareFilePath, CyrezaDeviceInput);
+            try
+            {
+                // Update firmware
+                ushort deviceId = ushort.Parse(CyrezaDeviceInput.DeviceInfo.ID.Value.ToString("X"));
+                // This uses the same hex-digits-as-decimal ID as Connect. It throws FormatException
+                // for IDs that Connect would have rejected.
+                await FirmwareSelectionViewModel.GetInstance().api.Download(_ixtaVelUpdateInput, deviceId);
+                await uploadSession.UploadFirmware(_ixtaVelUpdateInput.FirmwareFilePath, CyrezaDeviceInput);
+            }
+            catch (Exception e)
+            {
+                // A failed download or upload is logged, and the steps below still end the upload.
+                _logger.Error(e, "Error uploading firmware: " + e.Message);
+            }
 
             // Any progress text other than "Updated" is cleared once the upload returns.
             if (FirmwareUploadTextContent != "Updated")
@@ -881,7 +891,7 @@ namespace BridaVan.ViewModels
 
         private void ShowFirmwareSelectionModal()
         {
-            ushort deviceId = ushort.Parse(CyrezaDeviceInput.DeviceInfo.ID.Value.ToString("X"));
+            ushort.TryParse(CyrezaDeviceInput?.DeviceInfo?.ID.Value.ToString("X"), out ushort deviceId);
             
             FirmwareSelectionViewModel.GetInstance().Visible = Visibility.Visible;
         }
