@@ -39,7 +39,7 @@ public class IxtaVelAPI
         }
         catch (HttpRequestException ex)
         {
-            Console.WriteLine("Message :{0} ", (object) ex.Message);
+            _logger.Error(ex, "Message :{0} ", ex.Message);
         }
         return ixtaVelDevices;
     }

@@ -28,7 +28,7 @@ internal class PnpUtility
     {
         List<BluetoothMetaData> ret = new List<BluetoothMetaData>();
 
-        var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE DeviceId LIKE '%BTHENUM%' AND PNPClass = 'Bluetooth' ");
+        using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE DeviceId LIKE '%BTHENUM%' AND PNPClass = 'Bluetooth' ");
 
         List<Task> tasks;
         try
@@ -49,14 +49,13 @@ internal class PnpUtility
         }
 
         await Task.WhenAll(tasks);
-        searcher.Dispose();
         return ret;
     }
     public static async Task<List<PortMetaData>> GetPortDevices()
     {
         List<PortMetaData> ret = new List<PortMetaData>();
 
-        var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE DeviceId LIKE '%BTHENUM%' AND PNPClass = 'Ports' ");
+        using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE DeviceId LIKE '%BTHENUM%' AND PNPClass = 'Ports' ");
 
         List<Task> tasks;
         try
@@ -77,7 +76,6 @@ internal class PnpUtility
         }
 
         await Task.WhenAll(tasks);
-        searcher.Dispose();
         return ret;
     }
 
@@ -87,6 +85,6 @@ internal class PnpUtility
         deviceMethodParams["devicePropertyKeys"] = new[] { propertyName };
         var properties = (ManagementBaseObject[])device.InvokeMethod("GetDeviceProperties", deviceMethodParams, null)
             .GetPropertyValue("deviceProperties");
-        return properties[0].Properties.Cast<PropertyData>().Where(x => x.Name == "Data").Select(x => x.Value.ToString()).FirstOrDefault() ?? "";
+        return properties[0].Properties.Cast<PropertyData>().Where(x => x.Name == "Data").Select(x => x.Value?.ToString()).FirstOrDefault() ?? "";
     }
 }

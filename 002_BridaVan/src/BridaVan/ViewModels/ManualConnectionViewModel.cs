@@ -149,11 +149,16 @@ namespace BridaVan.ViewModels
         {
             IsSearching = true;
 
-            // Get CyrezaDevice list
-            var comPorts = await DeviceQuery.GetAllComPortsAsync();
-            ComPorts = new ObservableCollection<ComPort>(comPorts);
-
-            IsSearching = false;
+            try
+            {
+                // Get CyrezaDevice list
+                var comPorts = await DeviceQuery.GetAllComPortsAsync();
+                ComPorts = new ObservableCollection<ComPort>(comPorts);
+            }
+            finally
+            {
+                IsSearching = false;
+            }
         }
 
         private void OK()

@@ -18,6 +18,7 @@ namespace BridaVan.Windows
 
         public DeviceSelectionUserControl()
         {
+            InitializeComponent();
         }
     }
 }
