@@ -261,6 +261,29 @@ namespace BridaVan.Tests
         }
 
         [Fact]
+        public void Settings_ClearedFieldKeepsItsValueOnOk()
+        {
+            Settings.Default.ChunkSize = 512;
+
+            using (FirmwareUpdaterApp app = FirmwareUpdaterApp.Start())
+            {
+                app.Click("_settingsButton");
+                Form dialog = app.WaitForDialog("Settings");
+
+                app.Do(() =>
+                {
+                    dialog.Controls.Find("_chunkSize", true)[0].Text = "";
+                    dialog.Controls.Find("_maxTxRetries", true)[0].Text = "7";
+                });
+                app.ClickOn(dialog, "OK");
+                app.WaitUntil(() => dialog.IsDisposed || !dialog.Visible, "the dialog to close");
+
+                Assert.Equal(512, Settings.Default.ChunkSize);
+                Assert.Equal(7, Settings.Default.MaxTxRetries);
+            }
+        }
+
+        [Fact]
         public void SaveLog_WritesTheLogToTheChosenFile()
         {
             string file = Path.Combine(_dir, "saved.log");

@@ -67,14 +67,17 @@ namespace Cyreza.FirmwareUpdater.Forms
 
         private void SaveSettings()
         {
-            Settings.Default.BlBaudRate = Int32.Parse(_blBaudRate.Text);
-            Settings.Default.ChunkSize = Int32.Parse(_chunkSize.Text);
-            Settings.Default.MinTxTimeout = Int32.Parse(_minTxTimeout.Text);
-            Settings.Default.MinRxTimeout = Int32.Parse(_minRxTimeout.Text);
-            Settings.Default.MinRxTimeoutOnConnect = Int32.Parse(_minRxTimeoutOnConnect.Text);
-            Settings.Default.MaxTxRetries = Int32.Parse(_maxTxRetries.Text);
-            Settings.Default.MaxRxRetries = Int32.Parse(_maxRxRetries.Text);
-            Settings.Default.ConnectRetries = Int32.Parse(_connectRetries.Text);
+            int value;
+
+            // A field left empty (or too long for a number) fails to parse and keeps its stored value.
+            Settings.Default.BlBaudRate = Int32.TryParse(_blBaudRate.Text, out value) ? value : Settings.Default.BlBaudRate;
+            Settings.Default.ChunkSize = Int32.TryParse(_chunkSize.Text, out value) ? value : Settings.Default.ChunkSize;
+            Settings.Default.MinTxTimeout = Int32.TryParse(_minTxTimeout.Text, out value) ? value : Settings.Default.MinTxTimeout;
+            Settings.Default.MinRxTimeout = Int32.TryParse(_minRxTimeout.Text, out value) ? value : Settings.Default.MinRxTimeout;
+            Settings.Default.MinRxTimeoutOnConnect = Int32.TryParse(_minRxTimeoutOnConnect.Text, out value) ? value : Settings.Default.MinRxTimeoutOnConnect;
+            Settings.Default.MaxTxRetries = Int32.TryParse(_maxTxRetries.Text, out value) ? value : Settings.Default.MaxTxRetries;
+            Settings.Default.MaxRxRetries = Int32.TryParse(_maxRxRetries.Text, out value) ? value : Settings.Default.MaxRxRetries;
+            Settings.Default.ConnectRetries = Int32.TryParse(_connectRetries.Text, out value) ? value : Settings.Default.ConnectRetries;
             Settings.Default.ValidateComPorts = _validateComPorts.Checked;
             Settings.Default.LogLevel = _logLevel.Text;
             Settings.Default.SaveFwFilesDirectory = _saveFwFileLocation.Checked;
