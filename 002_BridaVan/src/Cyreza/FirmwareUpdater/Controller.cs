@@ -145,7 +145,9 @@ namespace Cyreza.FirmwareUpdater
                 // Two attempts in total; see UploadFirmware.
                 UploadFirmware(2);
 
-                DisconnectDevice();
+                // A failed reset is not reported by DisconnectDevice itself.
+                if (!DisconnectDevice())
+                    ReportFinishedUpload(false);
                 DisposeDevice();
 
                 UpdateProgressBarStatus(ProgressBarStatus.Disabled);
