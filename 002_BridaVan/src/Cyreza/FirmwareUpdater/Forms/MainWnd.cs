@@ -466,6 +466,7 @@ namespace Cyreza.FirmwareUpdater.Forms
                 {
                     // Cancel the close if an abort is already in progress
                     e.Cancel = true;
+                    return;
                 }
 
                 if (controller.DeviceIsActive)
