@@ -795,7 +795,7 @@ namespace Cyreza.FirmwareUpdater.Forms
         /// </param>
         private void _settingsButton_Click(object sender, EventArgs e)
         {
-            SettingsDialog settingsDlg = new SettingsDialog();
+            using SettingsDialog settingsDlg = new SettingsDialog();
             if (settingsDlg.ShowDialog() == DialogResult.OK)
             {
                 // The logger is rebuilt after the settings dialog, so layout and level changes
