@@ -1216,7 +1216,8 @@ namespace ZenraTo
             {
                 if (disposing)
                 {
-                    // A port close still queued on the pool would use _comm and the event after this.
+                    // A port close still queued on the pool would use _comm and the event after
+                    // this.
                     _closingComPort.WaitOne();
                     _comm.Dispose();
                     _comm = null;
