@@ -1100,7 +1100,7 @@ namespace ZenraTo
 
             if (OperationError != null)
             {
-                DeviceOperationErrorEventArgs eventArgs = new DeviceOperationErrorEventArgs(currentOperation, error, 0, message);
+                DeviceOperationErrorEventArgs eventArgs = new DeviceOperationErrorEventArgs(currentOperation, error, ErrorCode.None, message);
 
                 if (EventReceiver != null)
                     EventReceiver.BeginInvoke(new EventDelegate(OnOperationError), new object[] { eventArgs });

@@ -12,12 +12,12 @@ namespace ZenraTo
         public string Message { get; private set; }
 
         public OperationErrorEventArgs(OperationErrorType error)
-            : this(error, 0, "")
+            : this(error, ErrorCode.None, "")
         {
         }
 
         public OperationErrorEventArgs(OperationErrorType error, string message)
-            : this(error, 0, message)
+            : this(error, ErrorCode.None, message)
         {
         }
 

@@ -1117,7 +1117,7 @@ namespace ZenraTo
 
         protected void CurrentOperationError(OperationErrorType error, string message)
         {
-            CurrentOperationError(error, 0, message);
+            CurrentOperationError(error, ErrorCode.None, message);
         }
 
         protected void CurrentOperationError(OperationErrorType error, ErrorCode errorCode, string message)

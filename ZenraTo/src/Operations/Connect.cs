@@ -234,7 +234,7 @@ namespace ZenraTo.Operations
 
                     try
                     {
-                        SendCommand(Command.Connect, 0, _txRetryCount);
+                        SendCommand(Command.Connect, CommandProcessingTime.Connect, _txRetryCount);
                     }
                     catch (IOException exc)
                     {
@@ -284,7 +284,7 @@ namespace ZenraTo.Operations
 
             try
             {
-                SendCommand(Command.Connect, 0, retries);
+                SendCommand(Command.Connect, CommandProcessingTime.Connect, retries);
             }
             catch (IOException exc)
             {

@@ -19,7 +19,7 @@ namespace ZenraTo.Operations
                 throw new InvalidOperationException("Device is not connected.");
             }
 
-            BeginSendCommand(Command.EraseUserFirmware, 50);
+            BeginSendCommand(Command.EraseUserFirmware, CommandProcessingTime.EraseUserFirmware);
         }
 
         protected override bool HandleResponse(DeviceResponse response)

@@ -24,9 +24,9 @@ namespace ZenraTo.Operations
 			if ( InitData == null || !InitData.IsValid )
 				throw new InvalidOperationException( "InitData is not valid." );
 
-			// The timeout here is 200 rather than the 50 used for InvalidateInit, since this
-			// command carries the full setup record.
-			BeginSendCommand( new InitDeviceCommand( InitData ), 200 );
+			// The processing time here is longer than InvalidateInit's, since this command carries
+			// the full setup record.
+			BeginSendCommand( new InitDeviceCommand( InitData ), CommandProcessingTime.InitDevice );
 		}
 
 		override protected bool HandleResponse( DeviceResponse response )

@@ -25,7 +25,7 @@ namespace ZenraTo.Operations
 				throw new InvalidOperationException( "DeviceKey is not valid." );
 
 			// Revoking needs the device key, so this operation cannot run without one.
-			BeginSendCommand( new InvalidateInitCommand( DeviceKey ), 50 );
+			BeginSendCommand( new InvalidateInitCommand( DeviceKey ), CommandProcessingTime.InvalidateInit );
 		}
 
 		protected override bool HandleResponse( DeviceResponse response )

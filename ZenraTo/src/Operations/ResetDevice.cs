@@ -16,7 +16,7 @@ namespace ZenraTo.Operations
             }
 
             // The reset command carries no data beyond the command itself.
-            this.BeginSendCommand(Command.Reset, 0);
+            this.BeginSendCommand(Command.Reset, CommandProcessingTime.Reset);
         }
 
         protected override bool HandleResponse(DeviceResponse response)

@@ -28,7 +28,7 @@ namespace ZenraTo.Operations {
             // The chain always begins with the bootloader version, because later steps branch on
             // it.
             if (ToUpdate(Command.GetVersion)) {
-                BeginSendCommand(Command.GetVersion, 0);
+                BeginSendCommand(Command.GetVersion, CommandProcessingTime.GetDeviceInfo);
             } else {
                 HandleStep(Command.GetVersion, null);
             }
@@ -133,7 +133,7 @@ namespace ZenraTo.Operations {
         /// <summary>Sends the request for a flagged item, or goes on with the value held.</summary>
         private void Request(Command command) {
             if (ToUpdate(command)) {
-                SendCommand(command, 0);
+                SendCommand(command, CommandProcessingTime.GetDeviceInfo);
             } else {
                 HandleStep(command, null);
             }
