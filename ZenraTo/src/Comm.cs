@@ -242,8 +242,8 @@ namespace ZenraTo
             _packetOut = new List<byte>(StuffData(_packetOut.ToArray()));
             // Frame is 0x55 0x55, stuffed data and CRC, then 0x04; the five framing bytes match
             // FramingBytesCount before stuffing.
-            _packetOut.InsertRange(0, new byte[] { 0x55, 0x55 });
-            _packetOut.Add(0x04);
+            _packetOut.InsertRange(0, new byte[] { CommControlByte.STX, CommControlByte.STX });
+            _packetOut.Add(CommControlByte.ETX);
 
             this.WritePort(_packetOut.ToArray(), 0, _packetOut.Count);
 
@@ -368,12 +368,12 @@ namespace ZenraTo
         /// <summary>Sets up a new comPort instance.</summary>
         private void GetNewComPort()
         {
-            bool wasOpen = (_comPort != null);
+            bool hadComPort = (_comPort != null);
 
             this.DisposeComPort(_comPort);
             // When a previous port existed, a short pause gives the driver time to release it
             // before it is opened again.
-            if (wasOpen)
+            if (hadComPort)
             {
                 Thread.Sleep(300);
             }
@@ -412,7 +412,7 @@ namespace ZenraTo
             {
                 // not in packet, and char is not a start sequence
                 case CommState.Idle:
-                    if (dataByte == 0x55)
+                    if (dataByte == CommControlByte.STX)
                     {
                         _rxState = CommState.StartOfPacket;
                     }
@@ -420,7 +420,7 @@ namespace ZenraTo
 
                 // first 0x55 was received, waiting for second
                 case CommState.StartOfPacket:
-                    if (dataByte == 0x55)
+                    if (dataByte == CommControlByte.STX)
                     {
                         _rxBuffer.Clear();
                         _packetTooLong = false;
@@ -439,7 +439,7 @@ namespace ZenraTo
                     switch (dataByte)
                     {
                         // start code restarts the packet, unless it was escaped
-                        case 0x55:
+                        case CommControlByte.STX:
                             if (_rxState != CommState.DataLinkEscape)
                             {
                                 // An unescaped 0x55 inside a packet is taken as the first byte of
@@ -462,7 +462,7 @@ namespace ZenraTo
                             break;
 
                         // end code
-                        case 0x04:
+                        case CommControlByte.ETX:
                             if (_rxState != CommState.DataLinkEscape)
                             {
                                 // Fewer than three bytes cannot hold the two CRC bytes plus any
@@ -503,7 +503,7 @@ namespace ZenraTo
                             break;
 
                         // stuffing code
-                        case 0x05:
+                        case CommControlByte.DLE:
                             if (_rxState != CommState.DataLinkEscape)
                             {
                                 _rxState = CommState.DataLinkEscape;
@@ -565,10 +565,10 @@ namespace ZenraTo
             {
                 switch (dataByte)
                 {
-                    case 0x04:
-                    case 0x05:
-                    case 0x55:
-                        dataOut.Add(0x05);
+                    case CommControlByte.ETX:
+                    case CommControlByte.DLE:
+                    case CommControlByte.STX:
+                        dataOut.Add(CommControlByte.DLE);
                         dataOut.Add(dataByte);
                         break;
 

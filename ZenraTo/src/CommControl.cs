@@ -100,7 +100,7 @@ namespace ZenraTo
     {
         /// <summary>
         /// Framing bytes for the receive state machine. A data byte equal to one of these is
-        /// presumably escaped with DLE.
+        /// escaped with DLE.
         /// </summary>
         public const byte STX = 0x55;
         public const byte ETX = 0x04;
