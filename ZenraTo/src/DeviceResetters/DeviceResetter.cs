@@ -110,20 +110,20 @@ namespace ZenraTo.DeviceResetters
         {
             // Ranges are inclusive; any ID outside 0x1100-0x13FF yields null, so callers must
             // handle a missing resetter.
-            if (deviceID >= 0x1100 && deviceID <= 0x11FF)
+            if (deviceID >= DeviceID.IxtaVelFamilyMin && deviceID <= DeviceID.IxtaVelFamilyMax)
             {
                 switch (deviceID)
                 {
                     // These two IDs within the 0x11xx range need the Bluetooth variant; every
                     // other 0x11xx ID uses the wired resetter.
-                    case 0x1150:
-                    case 0x1151:
+                    case DeviceID.IxtaVel_MX_BT:
+                    case DeviceID.IxtaVel_MX_BT1:
                         return new Cyreza11xxBluetoothResetter(baudRate);
                     default:
                         return new Cyreza11xxResetter(baudRate);
                 }
             }
-            else if (deviceID >= 0x1200 && deviceID <= 0x13FF)
+            else if (deviceID >= DeviceID.EcuSimFamilyMin && deviceID <= DeviceID.EcuSimFamilyMax)
             {
                 return new EcuSimResetter(baudRate);
             }

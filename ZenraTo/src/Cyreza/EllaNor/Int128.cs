@@ -25,7 +25,7 @@ namespace Cyreza.EllaNor
         {
             // An instance may hold no data, because both constructors leave data null on bad input
             // instead of throwing.
-            get { return data != null && data.Length == 16; }
+            get { return data != null && data.Length == ByteCount; }
         }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace Cyreza.EllaNor
         /// <param name="array"></param>
         public Int128 (byte[] array)
         {
-            if (array == null || array.Length != 16) { return; }
+            if (array == null || array.Length != ByteCount) { return; }
             // The caller's array is kept rather than copied, so later changes to it show up here.
             data = array;
         }
@@ -47,8 +47,8 @@ namespace Cyreza.EllaNor
         {
             // Needs exactly 32 hex characters, two per byte, with no separators or prefix.
             if (s == null || s.Length != 32) { return; }
-            data = new byte[16];
-            for (int i = 0; i < 16; i++)
+            data = new byte[ByteCount];
+            for (int i = 0; i < ByteCount; i++)
             {
                 // Each pair is read with the invariant culture, and either case of hex digit is
                 // accepted.
