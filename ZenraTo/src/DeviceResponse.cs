@@ -314,7 +314,7 @@ namespace ZenraTo
                     list.Add(new VersionHistoryEntry(reader.ReadUInt32()));
                 }
             }
-            return (VersionHistoryEntry[])list.ToArray();
+            return list.ToArray();
         }
 
 
@@ -466,9 +466,7 @@ namespace ZenraTo
         {
             string str;
             if (IsValid) {
-                // Error code 1 is ErrorCode.Crc, so this checks the same thing the constructor
-                // allows for command 0.
-                if (!_isAck && (Command == 0) && (_data[0] == 1)) {
+                if (!_isAck && (Command == 0) && ((ErrorCode)_data[0] == ErrorCode.Crc)) {
                     str = "CRC NACK";
                 } else {
                     str = Command.ToString();

@@ -315,9 +315,7 @@ namespace ZenraTo
             _currentOperation = DeviceOperation.UpdateDeviceInfo;
             _requestEnded.Reset();
 
-            DeviceInfo newDeviceInfo = GetDeviceInfo();
-
-            StartNewOperation(new Operations.UpdateDeviceInfo(_comm, newDeviceInfo));
+            StartNewOperation(new Operations.UpdateDeviceInfo(_comm, GetDeviceInfo()));
 
             WaitForRequest();
         }
@@ -609,8 +607,7 @@ namespace ZenraTo
                             // end.
                             _operation.Dispose();
 
-                            DeviceInfo newDeviceInfo = GetDeviceInfo();
-                            StartNewOperation(new Operations.UpdateDeviceInfo(_comm, newDeviceInfo));
+                            StartNewOperation(new Operations.UpdateDeviceInfo(_comm, GetDeviceInfo()));
 
                             CurrentOperationProgressUpdate(40);
                         }
@@ -938,7 +935,7 @@ namespace ZenraTo
 
         private void operation_ProgressUpdate(object sender, OperationProgressUpdateEventArgs e)
         {
-            int Progress;
+            int progress;
             switch (_currentOperation)
             {
                 case DeviceOperation.Connect:
@@ -950,42 +947,42 @@ namespace ZenraTo
                             // device info read onto 40..100, matching the 10 and 40 reported when
                             // each step starts. Without auto update, the connect step alone spans
                             // 10..100.
-                            Progress = (int)(e.ProgressPercent * 0.3) + 10;
+                            progress = (int)(e.ProgressPercent * 0.3) + 10;
                         }
                         else
                         {
-                            Progress = (int)(e.ProgressPercent * 0.9) + 10;
+                            progress = (int)(e.ProgressPercent * 0.9) + 10;
                         }
                     }
                     else
                     {
                         // This branch is the UpdateDeviceInfo step that follows a connect, scaled
                         // into 40..100.
-                        Progress = (int)(e.ProgressPercent * 0.6) + 40;
+                        progress = (int)(e.ProgressPercent * 0.6) + 40;
                     }
                     break;
                 case DeviceOperation.InitializeDevice:
-                    Progress = (int)(e.ProgressPercent * 0.5) + 50;
+                    progress = (int)(e.ProgressPercent * 0.5) + 50;
                     break;
                 case DeviceOperation.UploadFirmware:
-                    double TotalLen = _firmwareSet.GetMaxRemainingFirmwareLength(_firmwareSet.GetFirmware(_deviceInfo.BootloaderVersion.Value));
-                    double RemainingLen = _firmwareSet.GetMaxRemainingFirmwareLength(_firmware);
-                    double Len = _firmware.FirmwareStream.Length;
+                    double totalLen = _firmwareSet.GetMaxRemainingFirmwareLength(_firmwareSet.GetFirmware(_deviceInfo.BootloaderVersion.Value));
+                    double remainingLen = _firmwareSet.GetMaxRemainingFirmwareLength(_firmware);
+                    double len = _firmware.FirmwareStream.Length;
                     // Upload progress is split across the chained stages by remaining length.
-                    // TotalLen is the longest remaining chain from the first stage, and
-                    // RemainingLen is the longest remaining chain from the current stage, so the
-                    // first term is the share already done. Len / TotalLen scales this stage's
-                    // own percent to its share of the whole. For example, with TotalLen 1000,
-                    // RemainingLen 600 and Len 200, 50% of this stage gives 40 + 10 = 50, and the
+                    // totalLen is the longest remaining chain from the first stage, and
+                    // remainingLen is the longest remaining chain from the current stage, so the
+                    // first term is the share already done. len / totalLen scales this stage's
+                    // own percent to its share of the whole. For example, with totalLen 1000,
+                    // remainingLen 600 and len 200, 50% of this stage gives 40 + 10 = 50, and the
                     // last stage at 100% gives 100.
-                    Progress = (int)(((TotalLen - RemainingLen) * 100 + Len * e.ProgressPercent) / TotalLen);
+                    progress = (int)(((totalLen - remainingLen) * 100 + len * e.ProgressPercent) / totalLen);
                     break;
                 default:
-                    Progress = e.ProgressPercent;
+                    progress = e.ProgressPercent;
                     break;
             }
 
-            CurrentOperationProgressUpdate(Progress);
+            CurrentOperationProgressUpdate(progress);
         }
 
         /// <summary>
@@ -1022,7 +1019,7 @@ namespace ZenraTo
             // The reconnect goes through operation_Finished or operation_Error with
             // _currentOperation still UploadFirmware, which is how those handlers tell a reconnect
             // apart from a user Connect.
-            StartNewOperation(new Operations.Connect(_comm, (IDeviceResetter)null)); // No device resetter during reconnect.
+            StartNewOperation(new Operations.Connect(_comm, null)); // No device resetter during reconnect.
         }
 
         protected void CurrentOperationSuccess()

@@ -311,7 +311,7 @@ namespace ZenraTo.Firmware
                     {
                         return null;
                     }
-                    rule.Operand = (BootloaderVersionRule.VersionOperand)((byte)operand);
+                    rule.Operand = (BootloaderVersionRule.VersionOperand)operand;
 
                     // FirmwareIndex
                     rule.FirmwareIndex = _file.ReadByte();

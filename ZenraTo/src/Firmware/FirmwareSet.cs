@@ -29,9 +29,9 @@ namespace ZenraTo.Firmware
                 BootloaderVersionRuleset.Length == 0)
                 throw new InvalidOperationException("BootloaderVersionRuleset is empty.");
 
-            foreach (BootloaderVersionRule x in BootloaderVersionRuleset)
-                if (x.Matches(bootloaderVersion))
-                    return FirmwareList[x.FirmwareIndex];
+            foreach (BootloaderVersionRule rule in BootloaderVersionRuleset)
+                if (rule.Matches(bootloaderVersion))
+                    return FirmwareList[rule.FirmwareIndex];
             // No match
             return null;
         }

@@ -371,7 +371,7 @@ namespace ZenraTo.Operations
                     return false;
                 }
 
-                _logger.Trace("Resetting device via {0} @ {1} bps", (DeviceResetter).ToString(),
+                _logger.Trace("Resetting device via {0} @ {1} bps", DeviceResetter.ToString(),
                     DeviceResetter.BaudRates[_resetterBaudRateIndex]);
 
                 try
