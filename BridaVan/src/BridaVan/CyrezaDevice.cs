@@ -285,7 +285,7 @@ public class CyrezaDevice : IDisposable
         return null;
     }
 
-    public void ConnnectToDevice()
+    public void ConnectToDevice()
     {
         try
         {

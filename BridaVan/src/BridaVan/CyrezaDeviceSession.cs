@@ -307,9 +307,9 @@ namespace BridaVan
         }
 
         /// <summary>
-        /// Synchronous ConnnectToDevice
+        /// Synchronous ConnectToDevice
         /// </summary>
-        public void ConnnectToDevice()
+        public void ConnectToDevice()
         {
             try
             {

@@ -133,7 +133,7 @@ namespace Cyreza.FirmwareUpdater
         {
             try
             {
-                ConnnectToDevice();
+                ConnectToDevice();
                 // The baud rate is raised only after Connect succeeds at the firmware rate, so
                 // device info and upload run at BlBaudRate.
                 IncreaseBaudrate();
@@ -179,7 +179,7 @@ namespace Cyreza.FirmwareUpdater
             }
         }
 
-        public void ConnnectToDevice()
+        public void ConnectToDevice()
         {
             logger.Info("Connecting to device...");
             UpdateStatusString("Connecting...");
@@ -366,8 +366,6 @@ namespace Cyreza.FirmwareUpdater
 
         void GetFtdiDevice(ushort deviceID)
         {
-            DeviceDiscoverer dd = new DeviceDiscoverer();
-
             // Release references and connections
             DisposeDevice();
 
@@ -494,7 +492,6 @@ namespace Cyreza.FirmwareUpdater
         public void GetDeviceStreamButDontOpenIt()
         {
             LoadFirmwareFile(mainWnd.FirmwareFilePath);
-            DeviceDiscoverer dd = new DeviceDiscoverer();
 
             if (firmwareFile == null)
                 return;
