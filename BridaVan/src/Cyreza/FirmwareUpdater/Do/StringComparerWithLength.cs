@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Cyreza.FirmwareUpdate.Do
+namespace Cyreza.FirmwareUpdater.Do
 {
     /// <summary>
     /// Orders strings by length first, then alphabetically (ignoring case), so port names sort

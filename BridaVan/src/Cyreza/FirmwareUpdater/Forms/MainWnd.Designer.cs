@@ -43,7 +43,7 @@ namespace Cyreza.FirmwareUpdater.Forms
             this._refreshComPortsButton = new System.Windows.Forms.Button();
             this.browseFwFileDialog = new System.Windows.Forms.OpenFileDialog();
             this.comPortValidator = new System.ComponentModel.BackgroundWorker();
-            this._fwBaudRateLable = new System.Windows.Forms.Label();
+            this._fwBaudRateLabel = new System.Windows.Forms.Label();
             this._fwBaudRate = new System.Windows.Forms.ComboBox();
             this._connectionGroup = new System.Windows.Forms.GroupBox();
             this._connectionTypeLabel = new System.Windows.Forms.Label();
@@ -110,8 +110,8 @@ namespace Cyreza.FirmwareUpdater.Forms
             this._comPort.Size = new System.Drawing.Size(70, 21);
             this._comPort.TabIndex = 4;
             this._comPort.TextChanged += new System.EventHandler(this.ComboBoxWithAuto_TextChanged);
-            this._comPort.Validating += new System.ComponentModel.CancelEventHandler(this.comPortList_Validating);
-            this._comPort.Validated += new System.EventHandler(this.comPortList_Validated);
+            this._comPort.Validating += new System.ComponentModel.CancelEventHandler(this._comPort_Validating);
+            this._comPort.Validated += new System.EventHandler(this._comPort_Validated);
             // 
             // _uploadButton
             // 
@@ -191,15 +191,15 @@ namespace Cyreza.FirmwareUpdater.Forms
             this.comPortValidator.DoWork += new System.ComponentModel.DoWorkEventHandler(this._comPortValidator_DoWork);
             this.comPortValidator.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this._comPortValidator_RunWorkerCompleted);
             // 
-            // _fwBaudRateLable
+            // _fwBaudRateLabel
             // 
-            this._fwBaudRateLable.AutoSize = true;
-            this._fwBaudRateLable.Location = new System.Drawing.Point(189, 56);
-            this._fwBaudRateLable.Name = "_fwBaudRateLable";
-            this._fwBaudRateLable.Size = new System.Drawing.Size(61, 13);
-            this._fwBaudRateLable.TabIndex = 14;
-            this._fwBaudRateLable.Text = "Baud Rate:";
-            this._fwBaudRateLable.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            this._fwBaudRateLabel.AutoSize = true;
+            this._fwBaudRateLabel.Location = new System.Drawing.Point(189, 56);
+            this._fwBaudRateLabel.Name = "_fwBaudRateLabel";
+            this._fwBaudRateLabel.Size = new System.Drawing.Size(61, 13);
+            this._fwBaudRateLabel.TabIndex = 14;
+            this._fwBaudRateLabel.Text = "Baud Rate:";
+            this._fwBaudRateLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             // 
             // _fwBaudRate
             // 
@@ -227,13 +227,13 @@ namespace Cyreza.FirmwareUpdater.Forms
             this._fwBaudRate.TabIndex = 15;
             this._fwBaudRate.Text = "AUTO";
             this._fwBaudRate.TextChanged += new System.EventHandler(this.ComboBoxWithAuto_TextChanged);
-            this._fwBaudRate.Validated += new System.EventHandler(this._fwBaudRates_Validated);
+            this._fwBaudRate.Validated += new System.EventHandler(this._fwBaudRate_Validated);
             // 
             // _connectionGroup
             // 
             this._connectionGroup.Controls.Add(this._connectionTypeLabel);
             this._connectionGroup.Controls.Add(this._connectionType);
-            this._connectionGroup.Controls.Add(this._fwBaudRateLable);
+            this._connectionGroup.Controls.Add(this._fwBaudRateLabel);
             this._connectionGroup.Controls.Add(this._comPortLabel);
             this._connectionGroup.Controls.Add(this._comPort);
             this._connectionGroup.Controls.Add(this._fwBaudRate);
@@ -368,7 +368,7 @@ namespace Cyreza.FirmwareUpdater.Forms
         private System.Windows.Forms.OpenFileDialog browseFwFileDialog;
         private System.ComponentModel.BackgroundWorker comPortValidator;
         private System.Windows.Forms.ToolStripStatusLabel statusStripPad;
-        private System.Windows.Forms.Label _fwBaudRateLable;
+        private System.Windows.Forms.Label _fwBaudRateLabel;
         private System.Windows.Forms.ComboBox _fwBaudRate;
         private System.Windows.Forms.GroupBox _connectionGroup;
         private System.Windows.Forms.Button _getDeviceInfoButton;

@@ -11,7 +11,6 @@ using NLog;
 using NLog.Config;
 using NLog.Targets;
 using NLog.Windows.Forms;
-using Cyreza.FirmwareUpdate.Do;
 using System.Linq;
 using Cyreza.EllaNor;
 
@@ -333,7 +332,7 @@ namespace Cyreza.FirmwareUpdater.Forms
                 comPorts.AddRange(fixedPorts);
                 // Fixed ports from settings are merged into the enumerated list. Distinct removes
                 // ports that appear in both before sorting.
-                comPorts = comPorts.Distinct().ToList<string>();
+                comPorts = comPorts.Distinct().ToList();
             }
 
             // Sort the ports.
@@ -394,8 +393,7 @@ namespace Cyreza.FirmwareUpdater.Forms
 
             // Without validation, the list is enumerated and populated synchronously on the UI
             // thread.
-            List<string> comPorts = ComPorts.GetList();
-            PopulateComPortList(comPorts);
+            PopulateComPortList(ComPorts.GetList());
         }
 
         private void SetupLogger()
@@ -653,8 +651,7 @@ namespace Cyreza.FirmwareUpdater.Forms
         /// </param>
         private void _comPortValidator_DoWork(object sender, DoWorkEventArgs e)
         {
-            List<string> comPorts = ComPorts.GetValidatedList();
-            e.Result = comPorts;
+            e.Result = ComPorts.GetValidatedList();
         }
 
         /// <summary>
@@ -808,7 +805,7 @@ namespace Cyreza.FirmwareUpdater.Forms
         }
 
         /// <summary>
-        /// Handles the Validating and the Validated event of the comPortList
+        /// Handles the Validating and the Validated event of the _comPort
         /// control.
         /// </summary>
         /// <param name="sender">
@@ -817,12 +814,11 @@ namespace Cyreza.FirmwareUpdater.Forms
         /// <param name="e">
         /// The <see cref="System.EventArgs"/> instance containing the event data.
         /// </param>
-        private void comPortList_Validating(
+        private void _comPort_Validating(
             object sender,
             System.ComponentModel.CancelEventArgs e)
         {
-            int i;
-            if (int.TryParse(_comPort.Text, out i))
+            if (int.TryParse(_comPort.Text, out _))
             {
                 // A bare number typed by the user is expanded to a port name, so "3" becomes
                 // "COM3". This runs in Validating, before Validated stores the text in settings.
@@ -831,7 +827,7 @@ namespace Cyreza.FirmwareUpdater.Forms
         }
 
         /// <summary>
-        /// Handles the Validating and the Validated event of the comPortList
+        /// Handles the Validating and the Validated event of the _comPort
         /// control.
         /// </summary>
         /// <param name="sender">
@@ -840,12 +836,12 @@ namespace Cyreza.FirmwareUpdater.Forms
         /// <param name="e">
         /// The <see cref="System.EventArgs"/> instance containing the event data.
         /// </param>
-        private void comPortList_Validated(object sender, EventArgs e)
+        private void _comPort_Validated(object sender, EventArgs e)
         {
             Settings.Default.ComPort = _comPort.Text;
         }
 
-        private void _fwBaudRates_Validated(object sender, EventArgs e)
+        private void _fwBaudRate_Validated(object sender, EventArgs e)
         {
             // The getter's 0 and -1 codes are persisted as they are. Both reload as "AUTO" through
             // the setter.

@@ -36,7 +36,7 @@ namespace Cyreza.FirmwareUpdater.Forms
             this._blBaudRateLabel = new System.Windows.Forms.Label();
             this._minTxTimeoutLabel = new System.Windows.Forms.Label();
             this._minRxTimeoutLabel = new System.Windows.Forms.Label();
-            this._maxRxTimeoutOnConnectLabel = new System.Windows.Forms.Label();
+            this._minRxTimeoutOnConnectLabel = new System.Windows.Forms.Label();
             this._maxTxRetriesLabel = new System.Windows.Forms.Label();
             this._maxRxRetriesLabel = new System.Windows.Forms.Label();
             this._validateComPortsLabel = new System.Windows.Forms.Label();
@@ -139,15 +139,15 @@ namespace Cyreza.FirmwareUpdater.Forms
             this._minRxTimeoutLabel.TabIndex = 2;
             this._minRxTimeoutLabel.Text = "Min Rx Timeout:";
             // 
-            // _maxRxTimeoutOnConnectLabel
+            // _minRxTimeoutOnConnectLabel
             // 
-            this._maxRxTimeoutOnConnectLabel.AutoSize = true;
-            this._maxRxTimeoutOnConnectLabel.Location = new System.Drawing.Point(156, 52);
-            this._maxRxTimeoutOnConnectLabel.Name = "_maxRxTimeoutOnConnectLabel";
-            this._maxRxTimeoutOnConnectLabel.Size = new System.Drawing.Size(65, 13);
-            this._maxRxTimeoutOnConnectLabel.TabIndex = 4;
-            this._maxRxTimeoutOnConnectLabel.Text = "on Connect:";
-            this._maxRxTimeoutOnConnectLabel.TextAlign = System.Drawing.ContentAlignment.TopRight;
+            this._minRxTimeoutOnConnectLabel.AutoSize = true;
+            this._minRxTimeoutOnConnectLabel.Location = new System.Drawing.Point(156, 52);
+            this._minRxTimeoutOnConnectLabel.Name = "_minRxTimeoutOnConnectLabel";
+            this._minRxTimeoutOnConnectLabel.Size = new System.Drawing.Size(65, 13);
+            this._minRxTimeoutOnConnectLabel.TabIndex = 4;
+            this._minRxTimeoutOnConnectLabel.Text = "on Connect:";
+            this._minRxTimeoutOnConnectLabel.TextAlign = System.Drawing.ContentAlignment.TopRight;
             // 
             // _maxTxRetriesLabel
             // 
@@ -280,7 +280,7 @@ namespace Cyreza.FirmwareUpdater.Forms
             this._communicationGroup.Controls.Add(this._minRxTimeout);
             this._communicationGroup.Controls.Add(this._minTxTimeoutLabel);
             this._communicationGroup.Controls.Add(this._minRxTimeoutLabel);
-            this._communicationGroup.Controls.Add(this._maxRxTimeoutOnConnectLabel);
+            this._communicationGroup.Controls.Add(this._minRxTimeoutOnConnectLabel);
             this._communicationGroup.Controls.Add(this._maxRxRetries);
             this._communicationGroup.Controls.Add(this._maxTxRetriesLabel);
             this._communicationGroup.Controls.Add(this._maxTxRetries);
@@ -408,7 +408,7 @@ namespace Cyreza.FirmwareUpdater.Forms
         private System.Windows.Forms.Label _blBaudRateLabel;
         private System.Windows.Forms.Label _minTxTimeoutLabel;
         private System.Windows.Forms.Label _minRxTimeoutLabel;
-        private System.Windows.Forms.Label _maxRxTimeoutOnConnectLabel;
+        private System.Windows.Forms.Label _minRxTimeoutOnConnectLabel;
         private System.Windows.Forms.Label _maxTxRetriesLabel;
         private System.Windows.Forms.Label _maxRxRetriesLabel;
         private System.Windows.Forms.Label _validateComPortsLabel;
