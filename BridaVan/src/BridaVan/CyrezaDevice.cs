@@ -192,7 +192,7 @@ public class CyrezaDevice : IDisposable
     {
         ushort? id;
         var deviceDiscoverer = new DeviceDiscoverer();
-        var device = await Task.Run(() => deviceDiscoverer.GetDevice(comPortName, baudrate, 0x0000, commRtsControl));
+        await Task.Run(() => deviceDiscoverer.GetDevice(comPortName, baudrate, 0x0000, commRtsControl));
 
         var newPort = deviceDiscoverer.SerialPort;
         newPort.NewLine = "\r\r>";
@@ -229,33 +229,33 @@ public class CyrezaDevice : IDisposable
 
     private async Task<ushort?> GetID(SerialPort serialPort)
     {
-        ushort? ID = null;
+        ushort? id = null;
         await Task.Run(() =>
         {
             serialPort.Write("STDIX\r\n");
             serialPort.NewLine = "\r\r>";
-            var tmp = serialPort.ReadLine();
-            if (tmp.Contains("CMD NOT FOUND"))
+            var reply = serialPort.ReadLine();
+            if (reply.Contains("CMD NOT FOUND"))
             {
                 serialPort.Write("SI\r\n");
-                tmp = serialPort.ReadLine();
+                reply = serialPort.ReadLine();
             }
 
-            var info = tmp.Split('\r').Where(info => info.StartsWith("Serial #") || info.StartsWith("Device")).ToArray();
+            var lines = reply.Split('\r').Where(line => line.StartsWith("Serial #") || line.StartsWith("Device")).ToArray();
 
-            string serialText = info.FirstOrDefault(info => info.StartsWith("Serial #"))?.Split(':')[1].Trim();
-            string deviceNameText = info.FirstOrDefault(info => info.StartsWith("Device"))?.Split(':')[1].Trim();
+            string serialText = lines.FirstOrDefault(line => line.StartsWith("Serial #"))?.Split(':')[1].Trim();
+            string deviceNameText = lines.FirstOrDefault(line => line.StartsWith("Device"))?.Split(':')[1].Trim();
 
             if (serialText != null)
             {
-                ID = ExtractIdFromSerialNumber(serialText);
+                id = ExtractIdFromSerialNumber(serialText);
             }
             else
             {
-                ID = ExtractIdFromDeviceName(deviceNameText);
+                id = ExtractIdFromDeviceName(deviceNameText);
             }
         });
-        return ID;
+        return id;
     }
 
     private ushort ExtractIdFromSerialNumber(string serialNumber)

@@ -143,7 +143,7 @@ namespace BridaVan
 
             foreach (Baudrate baud in baudrates)
             {
-                ushort? DeviceID = null;
+                ushort? deviceID = null;
                 if (baudrates.Count > 1)
                 {
                     _logger.Info(String.Format("Trying to connect over baudrate: {0}", baud));
@@ -151,7 +151,7 @@ namespace BridaVan
 
                 try
                 {
-                    DeviceID = await GetDeviceFamilyID(comPortName, baud.Speed, commRtsControl);
+                    deviceID = await GetDeviceFamilyID(comPortName, baud.Speed, commRtsControl);
                 }
                 catch (IOException) { }
                 catch (UnauthorizedAccessException)
@@ -163,16 +163,16 @@ namespace BridaVan
                     return;
                 }
 
-                if (!DeviceID.HasValue)
+                if (!deviceID.HasValue)
                 {
-                    DeviceID = 0;
+                    deviceID = 0;
                 }
 
-                CyrezaDevice dm = new CyrezaDevice(comPortName, baud.Speed) { DeviceID = DeviceID.Value };
+                CyrezaDevice device = new CyrezaDevice(comPortName, baud.Speed) { DeviceID = deviceID.Value };
 
                 try
                 {
-                    await ConnectToDeviceAsync(dm, commRtsControl);
+                    await ConnectToDeviceAsync(device, commRtsControl);
                     return;
                 }
                 catch (OperationErrorException e)
@@ -258,7 +258,7 @@ namespace BridaVan
         /// <returns></returns>
         private async Task<ushort?> GetID(SerialPort serialPort)
         {
-            ushort? ID = null;
+            ushort? id = null;
 
             await Task.Run(() =>
             {
@@ -267,43 +267,42 @@ namespace BridaVan
 
                 // set NewLine to ">" to read complete response
                 serialPort.NewLine = "\r\r>";
-                string rlString = serialPort.ReadLine();
-                if (rlString.Contains("CMD NOT FOUND"))
+                string reply = serialPort.ReadLine();
+                if (reply.Contains("CMD NOT FOUND"))
                 {
                     // Fallback for devices that reject STDIX. The SI reply is parsed the same way.
                     serialPort.Write("SI\r\n");
-                    rlString = serialPort.ReadLine();
+                    reply = serialPort.ReadLine();
                 }
 
-                foreach (string s in rlString.Split('\r'))
+                foreach (string line in reply.Split('\r'))
                 {
-                    string[] s_parse = s.Split(':');
-                    if (s_parse[0] == "Device")
+                    string[] fields = line.Split(':');
+                    if (fields[0] == "Device")
                     {
                         // The text after the colon is cut at its first 'r' and trimmed. For
                         // example, " ABC rev 2" becomes "ABC". A later matching "Device" line
-                        // overwrites an earlier one, and a name that matches nothing leaves ID
+                        // overwrites an earlier one, and a name that matches nothing leaves id
                         // null.
-                        string dev = s_parse[1].Split('r')[0].Trim();
-                        if (dev.Contains("IxtaVel"))
+                        string deviceName = fields[1].Split('r')[0].Trim();
+                        if (deviceName.Contains("IxtaVel"))
                         {
-                            // 4352 is 0x1100, 4608 is 0x1200 and 8192 is 0x2000.
-                            // ValidateDeviceInfo logs them with X4, so 4352 appears as "1100".
-                            ID = (ushort)4352;
+                            // ValidateDeviceInfo logs these IDs with X4, so 0x1100 appears as "1100".
+                            id = 0x1100;
                         }
-                        else if (dev.Contains("STS"))
+                        else if (deviceName.Contains("STS"))
                         {
-                            ID = (ushort)4608;
+                            id = 0x1200;
 
                         }
-                        else if (dev.Contains("CYREZA"))
+                        else if (deviceName.Contains("CYREZA"))
                         {
-                            ID = (ushort)8192;
+                            id = 0x2000;
                         }
                     }
                 }
             });
-            return ID;
+            return id;
         }
 
         /// <summary>
@@ -412,8 +411,8 @@ namespace BridaVan
             _logger.Warn("Firmware upload incomplete. User action required: power-cycle the device and retry firmware upload.");
             _logger.Error("Connection Error");
 
-            string MsgTitle = "User Action Required";
-            string MsgText = "User action is required to complete the firmware update:"
+            string title = "User Action Required";
+            string text = "User action is required to complete the firmware update:"
                 + Environment.NewLine
                 + Environment.NewLine + "1. Unplug all cables from the device"
                 + Environment.NewLine + "2. Wait at least 10 seconds"
@@ -423,8 +422,8 @@ namespace BridaVan
             try
             {
                 // The prompt reaches the user only through the log.
-                _logger.Info(MsgTitle);
-                _logger.Info(MsgText);
+                _logger.Info(title);
+                _logger.Info(text);
             }
             catch (DllNotFoundException) { }
         }

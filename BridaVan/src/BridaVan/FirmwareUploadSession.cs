@@ -3,10 +3,9 @@ using System.Threading.Tasks;
 using NLog;
 using ZenraTo;
 using ZenraTo.Firmware;
-using BridaVan;
 using BridaVan.Properties;
 
-namespace CyrezaFirmwareUpdate
+namespace BridaVan
 {
     /// <summary>
     /// Uploads one firmware file to a connected device the way the Windows Forms updater's Controller

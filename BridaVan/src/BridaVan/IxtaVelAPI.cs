@@ -34,8 +34,8 @@ public class IxtaVelAPI
         {
             HttpResponseMessage response = await httpClient.GetAsync($"{ixtavelApiDevices}.json");
             response.EnsureSuccessStatusCode();
-            string str = await response.Content.ReadAsStringAsync();
-            ixtaVelDevices = JsonSerializer.Deserialize<List<IxtaVelDevice>>(str, (JsonSerializerOptions) null);
+            string json = await response.Content.ReadAsStringAsync();
+            ixtaVelDevices = JsonSerializer.Deserialize<List<IxtaVelDevice>>(json);
         }
         catch (HttpRequestException ex)
         {
@@ -56,15 +56,15 @@ public class IxtaVelAPI
         _logger.Debug($"Received resposne with status code: {response.StatusCode}");
         response.EnsureSuccessStatusCode();
         List<IxtaVelFirmware> ixtaVelUpdates;
-        string str = await response.Content.ReadAsStringAsync();
-        _logger.Debug($"Response content: {str} for device ID: {id}");
+        string json = await response.Content.ReadAsStringAsync();
+        _logger.Debug($"Response content: {json} for device ID: {id}");
         
-        if (str == "null") {
+        if (json == "null") {
             return new List<IxtaVelFirmware>();
         }
         try
         {
-            ixtaVelUpdates = JsonSerializer.Deserialize<List<IxtaVelFirmware>>(str, (JsonSerializerOptions) null);
+            ixtaVelUpdates = JsonSerializer.Deserialize<List<IxtaVelFirmware>>(json);
             _logger.Debug($"Deserialization successful for device ID: {id}. Found {ixtaVelUpdates.Count} updates.");
         }
         catch (JsonException ex)
@@ -86,11 +86,11 @@ public class IxtaVelAPI
         HttpResponseMessage response = await httpClient.GetAsync($"{ixtavelApiDevices}/{id}/beta");
         response.EnsureSuccessStatusCode();
         List<IxtaVelFirmware> ixtaVelUpdates;
-        string str = await response.Content.ReadAsStringAsync();
-        if (str == "null") {
+        string json = await response.Content.ReadAsStringAsync();
+        if (json == "null") {
             return new List<IxtaVelFirmware>();
         }
-        ixtaVelUpdates = JsonSerializer.Deserialize<List<IxtaVelFirmware>>(str, (JsonSerializerOptions) null);
+        ixtaVelUpdates = JsonSerializer.Deserialize<List<IxtaVelFirmware>>(json);
         foreach (IxtaVelFirmware ixtaVelFirmware in ixtaVelUpdates)
         {
             ixtaVelFirmware.FirmwareFilePath = GetFirmwareFilePath(id, ixtaVelFirmware.URL);
@@ -104,11 +104,11 @@ public class IxtaVelAPI
         List<IxtaVelFirmware> ixtaVelUpdates = new List<IxtaVelFirmware>();
         HttpResponseMessage response = await httpClient.GetAsync(ixtavelApiBase + "/private/" + key);
         response.EnsureSuccessStatusCode();
-        string str = await response.Content.ReadAsStringAsync();
-        if (str == "null") {
+        string json = await response.Content.ReadAsStringAsync();
+        if (json == "null") {
             return new List<IxtaVelFirmware>();
         }
-        foreach (IxtaVelFirmware ixtaVelFirmware in JsonSerializer.Deserialize<List<IxtaVelFirmware>>(str, (JsonSerializerOptions) null))
+        foreach (IxtaVelFirmware ixtaVelFirmware in JsonSerializer.Deserialize<List<IxtaVelFirmware>>(json))
         {
             if (ixtaVelFirmware.Device.Id == id)
             {
@@ -122,7 +122,7 @@ public class IxtaVelAPI
 
     private string GetFirmwareFilePath(ushort id, string url)
     {
-        string lastSegment = ((IEnumerable<string>) url.Split('/')).Last<string>();
+        string lastSegment = url.Split('/').Last();
         string filePath = $"{FirmwareUpdatesPath}/{id}/{lastSegment}";
         string deviceDirectory = Path.GetFullPath(Path.Combine(FirmwareUpdatesPath, id.ToString()));
         string fullPath = Path.GetFullPath(filePath);

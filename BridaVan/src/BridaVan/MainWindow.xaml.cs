@@ -24,15 +24,15 @@ namespace BridaVan
             _logWindow = new LogWindowService(this.LogWindow);
             // The view model gets this callback so it can drive the animation without referring to
             // the window.
-            _viewModel = new MainWindowViewModel(_logWindow, new Action<bool>(StartStopUploadAnimation));
+            _viewModel = new MainWindowViewModel(_logWindow, StartStopUploadAnimation);
             this.DataContext = _viewModel;
             // All five controls share the same grid cell, so each one added later is drawn above
             // the ones before it.
-            this.UserControlGrid.Children.Add((UIElement)new SettingsUserControl(SettingsViewModel.GetInstance()));
-            this.UserControlGrid.Children.Add((UIElement)new DeviceSelectionUserControl(DeviceSelectionViewModel.GetInstance()));
-            this.UserControlGrid.Children.Add((UIElement)new FirmwareSelectionUserControl(FirmwareSelectionViewModel.GetInstance()));
-            this.UserControlGrid.Children.Add((UIElement)new PrivateKeyWindow(FirmwareSelectionViewModel.GetInstance()));
-            this.UserControlGrid.Children.Add((UIElement)new ManualConnectionUserControl(ManualConnectionViewModel.GetInstance()));
+            this.UserControlGrid.Children.Add(new SettingsUserControl(SettingsViewModel.GetInstance()));
+            this.UserControlGrid.Children.Add(new DeviceSelectionUserControl(DeviceSelectionViewModel.GetInstance()));
+            this.UserControlGrid.Children.Add(new FirmwareSelectionUserControl(FirmwareSelectionViewModel.GetInstance()));
+            this.UserControlGrid.Children.Add(new PrivateKeyWindow(FirmwareSelectionViewModel.GetInstance()));
+            this.UserControlGrid.Children.Add(new ManualConnectionUserControl(ManualConnectionViewModel.GetInstance()));
         }
 
         /// <summary>

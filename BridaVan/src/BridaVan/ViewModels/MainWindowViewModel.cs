@@ -2,7 +2,6 @@ using NLog;
 using Prism.Commands;
 using Prism.Mvvm;
 using ZenraTo;
-using CyrezaFirmwareUpdate;
 using BridaVan.Converters;
 using BridaVan.Dialogs;
 using BridaVan.Services;
@@ -44,7 +43,7 @@ namespace BridaVan.ViewModels
 
         #endregion
 
-        private const string BluetoothIconResourcePath = "/BridaVan;component/Resources/connection.png";
+        private const string ConnectionIconResourcePath = "/BridaVan;component/Resources/connection.png";
         private const string DisconnectionIconResourcePath = "/BridaVan;component/Resources/disconnection.png";
 
         private bool _flowControlEnabled;
@@ -53,7 +52,7 @@ namespace BridaVan.ViewModels
         /// This captures the synchronization context of the constructing thread, so the view model
         /// must be created on the UI thread for log lines to reach the log window there.
         /// </summary>
-        private TaskScheduler _uiThreadTask = TaskScheduler.FromCurrentSynchronizationContext();
+        private TaskScheduler _uiScheduler = TaskScheduler.FromCurrentSynchronizationContext();
 
         private string _title;
         public string Title
@@ -89,7 +88,7 @@ namespace BridaVan.ViewModels
                 // Set correct image
                 if (_deviceConnected)
                 {
-                    ConnectImage = BluetoothIconResourcePath;
+                    ConnectImage = ConnectionIconResourcePath;
                 }
                 else
                 {
@@ -243,16 +242,16 @@ namespace BridaVan.ViewModels
         /// <summary>
         /// These Level strings are matched exactly against the saved LogLevel setting.
         /// </summary>
-        private ObservableCollection<LogLevel> _logLevel = new ObservableCollection<LogLevel>()
+        private ObservableCollection<LogLevel> _logLevels = new ObservableCollection<LogLevel>()
         {
             new LogLevel() {Level = "Info"},
             new LogLevel() {Level = "Debug"},
             new LogLevel() {Level = "Trace"},
         };
-        public ObservableCollection<LogLevel> LogLevel
+        public ObservableCollection<LogLevel> LogLevels
         {
-            get { return _logLevel; }
-            set { SetProperty(ref _logLevel, value); }
+            get { return _logLevels; }
+            set { SetProperty(ref _logLevels, value); }
         }
 
         private LogLevel _logLevelInput;
@@ -358,7 +357,7 @@ namespace BridaVan.ViewModels
             Task.Factory.StartNew(() =>
             {
                 _dataLoggerService.Add(content);
-            }, CancellationToken.None, TaskCreationOptions.None, _uiThreadTask);
+            }, CancellationToken.None, TaskCreationOptions.None, _uiScheduler);
            
 
             
@@ -376,7 +375,7 @@ namespace BridaVan.ViewModels
                     Level = BridaVan.Properties.Settings.Default.LogLevel
                 };
 
-                return _logLevel.Where(x => x.Level == ret.Level).First();
+                return _logLevels.Where(x => x.Level == ret.Level).First();
             }
         }
 
@@ -391,7 +390,7 @@ namespace BridaVan.ViewModels
 
             // The backing field is set directly, so startup does not save the setting or rebuild
             // the logger a second time.
-            _logLevelInput = _logLevel.Where(x => x.Level == _currentLogLevel.Level).First();
+            _logLevelInput = _logLevels.Where(x => x.Level == _currentLogLevel.Level).First();
 
             // Both device dialogs share one handler, which tells them apart by the sender's type
             // name.
@@ -529,7 +528,7 @@ namespace BridaVan.ViewModels
 
                 if (swap)
                 {
-                    ConnectImage = BluetoothIconResourcePath;
+                    ConnectImage = ConnectionIconResourcePath;
                     swap = false;
                 }
                 else
